@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class SwabUtmElement : MonoBehaviour
+{
+    public SwabUtmSelector.WizardSelectableElements wizElement;
+}

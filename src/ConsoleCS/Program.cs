@@ -1,0 +1,9 @@
+namespace ConsoleCS
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public interface IChecker
+{
+    void Check(SelectedDeviceDesktop sd, GadgetElement el);
+}

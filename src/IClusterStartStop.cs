@@ -1,0 +1,7 @@
+public interface IClusterStartStop
+{
+    void ClickedConfirmStop();
+    void ClickedStartAll();
+    void ClickedStopAll();
+    void Init(ClusterDesktop _cd);
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class ClearText : MonoBehaviour
+{
+	void Start ()
+    {
+        GetComponent<UILabel>().text = "";
+	}
+}

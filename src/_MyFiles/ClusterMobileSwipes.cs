@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class ClusterMobileSwipes : MonoBehaviour
+{
+	void Start ()
+	{
+	}
+	
+	void Update ()
+	{
+	}
+}
