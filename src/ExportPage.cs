@@ -98,7 +98,7 @@ public class ExportPage : MonoBehaviour
         if(MainDataStorage.self.progress.currentUser != null)
         {
             corp_curtime.text = "";
-            System.DateTime tempDateTime = TelvomexUtils.UnixTimeStampToDateTime(CoreDesktop.Self.GetCurrentUnixTime());
+            System.DateTime tempDateTime = TelvomexUtils.UnixTimestampToDateTime(CoreDesktop.Self.GetCurrentUnixTime());
             string parsedDay = tempDateTime.Day.ToString();
             if (parsedDay.Length == 1)
             {

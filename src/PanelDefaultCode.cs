@@ -1,4 +1,3 @@
-using PN_145;
 using UnityEngine;
 
 public class PanelDefaultCode : MonoBehaviour

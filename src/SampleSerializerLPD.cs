@@ -17,7 +17,7 @@ namespace TelvoMex
             if (json == "") return false;
 
             List<Sample> data = JsonConvert.DeserializeObject(json, Samples.GetType()) as List<Sample>;
-            Samples = data;
+            Samples.AddRange(data);
             return true;
         }
 

@@ -165,10 +165,10 @@ public class DesktopUpdater : UnityEngine.MonoBehaviour, IDesktopUpdater {
                     MainDataStorage.self.progress.uidToManufact.Add(key, manufNumber);
                 UnityEngine.Debug.Log("+++");
                 if (cd.dictOfFirmware.ContainsKey(key)){
-                    cd.dictOfFirmware[key] = cd.deviceInfo.nRevision;
+                    cd.dictOfFirmware[key] = (int)cd.deviceInfo.nRevision;
                 } 
                 else
-                    cd.dictOfFirmware.Add(key, cd.deviceInfo.nRevision);
+                    cd.dictOfFirmware.Add(key, (int)cd.deviceInfo.nRevision);
                 UnityEngine.Debug.Log("::Hardware = " + cd.deviceInfo.nHardwareVersion + " ::Hardware X = " + (cd.deviceInfo.nHardwareVersion).ToString("X"));
                 if (MainDataStorage.self.uidToFirmwareGeneration.ContainsKey(key))
                     MainDataStorage.self.uidToFirmwareGeneration[key] = (cd.deviceInfo.nHardwareVersion).ToString("X");

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Threading;
 using static PointsCollector;
-using static NVMCollector;
+using static NvmCollector;
 
 //The below namespace must be included to be able to call the Telvomex functions
 using TelvoMex;

@@ -192,7 +192,7 @@ namespace TelvoMex
             }
         }
 
-        public override SDD_Result SetDisplayedData(SAddress adr, DisplayType dt, byte nPingTime, ushort nLineNumber, byte nVolume, byte nDuration)
+        public override SDD_Result SetDisplayedData(SAddress adr, DisplayType dt, byte nPingTime, ushort nLineNumber = 0, byte nVolume = 0, byte nDuration = 0)
         {
             if (_devices.ContainsKey(adr.sSerial))
             {

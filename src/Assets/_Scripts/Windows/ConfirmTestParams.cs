@@ -28,7 +28,7 @@ public class ConfirmTestParams : MonoBehaviour
 
         if (grid != null)
         {
-            if (preset.channel1 == ChannelName.Name.None)
+            if (preset.channel1 == CompletedTests.AnalizType.none)
             {
                 el1.SetActive(false);
             }
@@ -37,7 +37,7 @@ public class ConfirmTestParams : MonoBehaviour
                 el1.SetActive(true);
             }
 
-            if (preset.channel2 == ChannelName.Name.None)
+            if (preset.channel2 == CompletedTests.AnalizType.none)
             {
                 el2.SetActive(false);
             }
@@ -46,7 +46,7 @@ public class ConfirmTestParams : MonoBehaviour
                 el2.SetActive(true);
             }
 
-            if (preset.channel3 == ChannelName.Name.None)
+            if (preset.channel3 == CompletedTests.AnalizType.none)
             {
                 el3.SetActive(false);
             }
@@ -55,7 +55,7 @@ public class ConfirmTestParams : MonoBehaviour
                 el3.SetActive(true);
             }
 
-            if (preset.channel4 == ChannelName.Name.None)
+            if (preset.channel4 == CompletedTests.AnalizType.none)
             {
                 el4.SetActive(false);
             }

@@ -61,6 +61,7 @@ public class CoreDesktop : MonoBehaviour
     internal SDeviceInfo deviceInfo;
     private int missedStatusCounter;
     internal SDeviceStatus deviceStatus;
+    internal int curPointsCount;
     private int updateCounter;
     public UILabel debugPoints;
     private bool isClusterChanged;

@@ -1,0 +1,5 @@
+// One swipe as the swipe handlers receive it.
+public class SwipeData
+{
+    public SwipeDirection Direction;
+}

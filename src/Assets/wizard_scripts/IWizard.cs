@@ -1,0 +1,7 @@
+public interface IWizardController
+{
+}
+
+public interface IWizardElement
+{
+}
