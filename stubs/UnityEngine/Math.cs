@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine: Mathf, Vector2, Vector3, Quaternion, Color, Color32, Rect.
+// Stand-in for UnityEngine: Mathf, Vector3, Quaternion, Color, Color32, Rect.
 using System;
 using System.Globalization;
 
@@ -6,28 +6,14 @@ namespace UnityEngine
 {
     public struct Mathf
     {
-        public const float PI = (float)Math.PI;
         public static float Floor(float f) { return (float)Math.Floor(f); }
         public static int FloorToInt(float f) { return (int)Math.Floor(f); }
         public static int RoundToInt(float f) { return (int)Math.Round(f, MidpointRounding.ToEven); }
         public static int CeilToInt(float f) { return (int)Math.Ceiling(f); }
-        public static float Abs(float f) { return Math.Abs(f); }
         public static float Max(float a, float b) { return a > b ? a : b; }
-        public static float Min(float a, float b) { return a < b ? a : b; }
         public static float Clamp(float value, float min, float max) { return value < min ? min : value > max ? max : value; }
         public static float Clamp01(float value) { return Clamp(value, 0f, 1f); }
         public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
-        public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
-    }
-
-    public struct Vector2
-    {
-        public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero { get { return new Vector2(0, 0); } }
-        public static implicit operator Vector3(Vector2 v) { return new Vector3(v.x, v.y, 0); }
-        public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
-        public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y); }
     }
 
     public struct Vector3
@@ -35,7 +21,6 @@ namespace UnityEngine
         public float x, y, z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
         public static Vector3 one { get { return new Vector3(1, 1, 1); } }
@@ -47,14 +32,7 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
         public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
-        public static Vector3 operator -(Vector3 a) { return new Vector3(-a.x, -a.y, -a.z); }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
-        public static Vector3 operator *(float d, Vector3 a) { return a * d; }
-        public static Vector3 operator /(Vector3 a, float d) { return new Vector3(a.x / d, a.y / d, a.z / d); }
-        public static bool operator ==(Vector3 a, Vector3 b) { return (a - b).magnitude < 1e-5f; }
-        public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
-        public override bool Equals(object o) { return o is Vector3 v && x == v.x && y == v.y && z == v.z; }
-        public override int GetHashCode() { return x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2; }
         public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z); }
     }
 
@@ -74,14 +52,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white { get { return new Color(1, 1, 1, 1); } }
-        public static Color black { get { return new Color(0, 0, 0, 1); } }
-        public static Color clear { get { return new Color(0, 0, 0, 0); } }
-
-        public static Color Lerp(Color a, Color b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-        }
 
         public static bool operator ==(Color x, Color y) { return x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a; }
         public static bool operator !=(Color x, Color y) { return !(x == y); }

@@ -54,16 +54,9 @@ namespace UnityEngine
             else Player.invokes.Add(new Player.Invocation { owner = this, method = m, due = Time.time + time, rate = rate });
         }
 
-        public void CancelInvoke() { Player.invokes.RemoveAll(i => i.owner == (object)this); }
-
         public void CancelInvoke(string methodName)
         {
             Player.invokes.RemoveAll(i => i.owner == (object)this && i.method.Name == methodName);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return Player.invokes.Exists(i => i.owner == (object)this && i.method.Name == methodName);
         }
 
         // Runs at once up to the first yield, as in Unity.
@@ -79,13 +72,6 @@ namespace UnityEngine
             Player.coroutines.Add(c);
             c.Step();
             return c;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            routines.Remove(routine);
         }
 
         public void StopAllCoroutines()

@@ -31,7 +31,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public bool isDone { get { return operation != null && operation.isDone; } }
 
         public static UnityWebRequest Get(string uri) { return new UnityWebRequest { url = uri, downloadHandler = new DownloadHandlerBuffer() }; }
@@ -50,19 +49,14 @@ namespace UnityEngine.Networking
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 var request = WebRequest.Create(url);
                 request.Method = method;
-                using (var response = request.GetResponse())
-                {
-                    responseCode = (long)((response as HttpWebResponse)?.StatusCode ?? HttpStatusCode.OK);
-                    Store(response);
-                }
+                using (var response = request.GetResponse()) Store(response);
                 result = Result.Success;
             }
             catch (WebException e) when (e.Response is HttpWebResponse r)
             {
-                responseCode = (long)r.StatusCode;
                 Store(r);
                 result = Result.ProtocolError;
-                error = "HTTP/1.1 " + responseCode + " " + r.StatusDescription;
+                error = "HTTP/1.1 " + (int)r.StatusCode + " " + r.StatusDescription;
             }
             catch (Exception e)
             {

@@ -111,20 +111,17 @@ namespace UnityEngine
 
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale = 1f;
         public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
         public static float timeSinceLevelLoad { get { return time; } }
 
+        // Scaled time moves by the real clock between frames.
         internal static void Advance()
         {
             double now = clock.Elapsed.TotalSeconds;
-            unscaledDeltaTime = (float)(now - last);
+            deltaTime = (float)(now - last) * timeScale;
             last = now;
-            deltaTime = unscaledDeltaTime * timeScale;
-            unscaledTime += unscaledDeltaTime;
             time += deltaTime;
             frameCount++;
         }

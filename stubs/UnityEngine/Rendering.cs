@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
 
@@ -18,7 +18,6 @@ namespace UnityEngine
 
         public virtual int width { get { return w; } }
         public virtual int height { get { return h; } }
-        public FilterMode filterMode { get; set; }
 
         // Row 0 is the bottom row, as in Unity.
         internal Color32[] pixels
@@ -57,8 +56,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = color;
         }
 
-        public Color GetPixel(int x, int y) { return pixels[Math.Min(Math.Max(y, 0), h - 1) * w + Math.Min(Math.Max(x, 0), w - 1)]; }
-
         public void SetPixels32(Color32[] colors)
         {
             if (colors.Length != w * h) throw new ArgumentException("SetPixels32: array size does not match the texture");
@@ -86,19 +83,13 @@ namespace UnityEngine
         public byte[] GetRawTextureData()
         {
             var p = pixels;
-            int n = format == TextureFormat.RGB24 ? 3 : format == TextureFormat.Alpha8 ? 1 : 4;
-            var bytes = new byte[p.Length * n];
+            var bytes = new byte[p.Length * 4];
             for (int i = 0; i < p.Length; i++)
             {
                 Color32 c = p[i];
-                int o = i * n;
-                switch (format)
-                {
-                    case TextureFormat.ARGB32: bytes[o] = c.a; bytes[o + 1] = c.r; bytes[o + 2] = c.g; bytes[o + 3] = c.b; break;
-                    case TextureFormat.RGB24: bytes[o] = c.r; bytes[o + 1] = c.g; bytes[o + 2] = c.b; break;
-                    case TextureFormat.Alpha8: bytes[o] = c.a; break;
-                    default: bytes[o] = c.r; bytes[o + 1] = c.g; bytes[o + 2] = c.b; bytes[o + 3] = c.a; break;
-                }
+                int o = i * 4;
+                if (format == TextureFormat.ARGB32) { bytes[o] = c.a; bytes[o + 1] = c.r; bytes[o + 2] = c.g; bytes[o + 3] = c.b; }
+                else { bytes[o] = c.r; bytes[o + 1] = c.g; bytes[o + 2] = c.b; bytes[o + 3] = c.a; }
             }
             return bytes;
         }
@@ -129,8 +120,6 @@ namespace UnityEngine
             h = height;
         }
 
-        public bool Create() { return true; }
-        public void Release() { }
     }
 
     public static class Graphics
@@ -176,9 +165,7 @@ namespace UnityEngine
             foreach (var kv in source.textures) textures[kv.Key] = kv.Value;
         }
 
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
         public void SetTexture(string name, Texture value) { textures[name] = value; }
-        public Texture GetTexture(string name) { return textures.TryGetValue(name, out var t) ? t : null; }
     }
 
     public sealed class Sprite : Object { }
@@ -199,20 +186,11 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Renderer : Component { }
 
     public class LineRenderer : Renderer
     {
         List<Vector3> points = new List<Vector3>();
-
-        public bool useWorldSpace { get; set; } = true;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {
@@ -223,9 +201,6 @@ namespace UnityEngine
                 while (points.Count < value) points.Add(Vector3.zero);
             }
         }
-
-        public void SetPosition(int index, Vector3 position) { points[index] = position; }
-        public Vector3 GetPosition(int index) { return points[index]; }
 
         public void SetPositions(Vector3[] positions)
         {
@@ -302,7 +277,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get; private set; }
-        public bool didUpdateThisFrame { get { return isPlaying; } }
 
         // The frame: the PNG named by TELVOMEX_WEBCAM, else blank of the requested size.
         public void Play()

@@ -178,6 +178,7 @@ static int parse(const char *path, Cluster *parsed)
             d->serial = strtoull(a, NULL, 16);
             d->hw = (unsigned)strtoul(b, NULL, 16);
             d->assay = d->cfg_assay = parse_assay(c);
+            cl->n -= !ok;
         }
         else if (!strcmp(word, "ch") && d)
         {
