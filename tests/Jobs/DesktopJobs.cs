@@ -1,10 +1,12 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // One test a job of the desktop program (JOBS.md D1-D17), each in a fresh start with its own data folder.
 public class DesktopJobs
 {
     const string Core = "/CoreDesktop";
+    const string Options = "/CoreDesktop/optionsScreen";
 
     [Fact]
     public void D1_DisclaimerLoginMainMenuAndBack()
@@ -41,6 +43,310 @@ public class DesktopJobs
             File.WriteAllText(Path.Combine(app.Dir, "devices.txt"), App.Devices.Substring(0, App.Devices.IndexOf("cluster TMXB")));
             app.ShowUntil(app.Gadget(1, 0) + "/txt", "text=\"Offline\"");
             app.ShowUntil(App.Menu + "/connectionLabel", "Connected: 1");
+        }
+    }
+
+    [Fact]
+    public void D4_WizardSetsReadyThenStartAllStarts()
+    {
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
+            app.Call(Core, "CoreDesktop.ShowNewTest");
+            app.Set(App.Wizard + "/code/inputField", "UIInput.value", "0011");
+            app.Call(App.Wizard + "/code", "WizardInputCodeController.Clicked");
+            app.Wait(0.15);
+            app.Call(App.Wizard + "/name", "WizardInputNameController.Clicked");
+            Assert.Contains("sample name", app.Show(Core + "/newProfileScreen/debugText"));
+            app.Set(App.Wizard + "/name/inputField", "UIInput.value", "S1");
+            app.Call(App.Wizard + "/name", "WizardInputNameController.Clicked");
+            app.Wait(0.15);
+            var confirm = app.Show(App.Wizard + "/confirm");
+            Assert.Contains("channel1 {UILabel} text=\"COVID-19\"", confirm);
+            Assert.Contains("timer {UILabel} text=\"40\"", confirm);
+            app.Call(Core, "NewtestDesktop.ClickedNext");
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Ready\"");
+            Assert.DoesNotContain("TMXA/0 started", app.Log);
+            app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
+            app.Until(() => app.Log.Contains("TMXA/0 started, 2400 s = 80 points"), "start");
+            Assert.DoesNotContain("TMXA/1 started", app.Log);
+        }
+    }
+
+    [Fact]
+    public void D5_StopAllWithConfirmationSavesCancelledTest()
+    {
+        using (var app = new App(options: App.NoTutorial, env: "TELVOMEX_POINT_SECONDS=0.5"))
+        {
+            app.Login();
+            app.NewTest(0, 0, "0011", "S5");
+            app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "In progress");
+            app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStopAll");
+            Assert.Empty(app.ResultFiles());
+            app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedConfirmStop");
+            app.Until(() => app.Log.Contains("TMXA/0 stopped at point"), "stop");
+            var csv = File.ReadAllText(app.ResultFiles().Single());
+            Assert.Contains("Cancelled", csv);
+        }
+    }
+
+    [Fact]
+    public void D6_MeasuredCurveIsEvaluatedAndCharted()
+    {
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            app.FinishedTest(0, 0, "S6");
+            app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.DeselectAll");
+            app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
+            Assert.True(App.Active(app.Show(App.Menu + "/charts"), "charts"));
+            app.Call(Core, "MainMenuDesktop.ShowArchive");
+            app.Call(Core, "MainMenuDesktop.ClickedArchiveElement", App.Menu + "/archiveGrid/000");
+            var results = app.Show(Core + "/detailsScreen/exportPage");
+            Assert.Contains("POSITIVE", app.Read("gp.dat").ToUpperInvariant());
+        }
+    }
+
+    [Fact]
+    public void D7_FinishedTestWritesCsvLimsAndJson()
+    {
+        using (var app = new App(options: "{\"isTutorialEnabled\": false, \"exportToLis\": true}"))
+        {
+            app.Login();
+            var csv = File.ReadAllText(app.FinishedTest(0, 0, "S7"));
+            Assert.Contains("SAMPLE BARCODE: S7", csv);
+            Assert.Contains("COVID\t\t   Cq: ", csv);
+            Assert.Contains("POSITIVE", csv);
+            Assert.Equal(80 + 11, csv.Split('\n').Length);
+            var lims = File.ReadAllText(app.ResultFiles().Single(f => f.Contains("LIMS")));
+            Assert.Contains("S7,MX000101,", lims);
+            Assert.Contains("COVID,POSITIVE", lims);
+            Assert.Contains("\"testId\": \"S7\"", File.ReadAllText(app.ResultFiles("*.json").Single()));
+        }
+    }
+
+    [Fact]
+    public void D7_DeviceErrorWritesErrorLogAndMail()
+    {
+        var devices = App.Devices.Replace("ch 1 flat 1100", "ch 1 flat 1100\nfail 10 77");
+        using (var app = new App(devices, options: App.NoTutorial))
+        {
+            app.Login();
+            app.NewTest(0, 0, "0011", "E7");
+            app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "Error");
+            app.Until(() => app.Log.Contains("127.0.0.1"), "the error mail to the SMTP server");
+        }
+    }
+
+    [Fact]
+    public void D8_OptionsLanguageAndClusterColumns()
+    {
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Set(Options + "/numClusters", "UIInput.value", "3");
+            app.Call(Core, "OptionsDesktop.ClickedCloseSaveData");
+            app.Call(Core, "CoreDesktop.ShowMainMenu", "false");
+            var grid = app.Show(App.Grid);
+            Assert.True(App.Active(grid, "02"));
+            Assert.False(App.Active(grid, "03"));
+            app.Call(Core, "OptionsDesktop.ClickedLang", "rus");
+            Assert.Contains("\"param_selectedLang\": \"Russian\"", app.Read("dv.dat"));
+            app.Call(Core, "CoreDesktop.ShowMainMenu", "false");
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Доступен|text=\"[А-Яа-я]");
+        }
+    }
+
+    [Fact]
+    public void D9_UserWithPasswordLogsInOthersDoNot()
+    {
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Call(Core, "OptionsDesktop.ShowUsers");
+            app.Call(Core, "OptionsUsers.ShowAddUser");
+            app.Set(Options + "/login", "UIInput.value", "nurse");
+            app.Set(Options + "/password", "UIInput.value", "s3cret");
+            app.Set(Options + "/isAdminToggle", "UIToggle.value", "false");
+            app.Call(Core, "OptionsUsers.ClickedApply");
+            app.Call(Core, "CoreDesktop.BackToLogin");
+            app.Set(Core + "/loginScreen/login", "UIInput.value", "nurse");
+            app.Set(Core + "/loginScreen/password", "UIInput.value", "wrong");
+            app.Call(Core, "UsersManagementDesktop.ClickedLogin");
+            Assert.True(App.Active(app.Show(Core + "/loginScreen"), "errorLabel"));
+            app.Set(Core + "/loginScreen/password", "UIInput.value", "s3cret");
+            app.Call(Core, "UsersManagementDesktop.ClickedLogin");
+            Assert.False(App.Active(app.Show(Core + "/loginScreen"), "loginScreen"));
+            Assert.Contains("\"username\": \"nurse\"", app.Read("gp.dat").Substring(app.Read("gp.dat").IndexOf("currentUser")));
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            Assert.False(App.Active(app.Show(Options + "/usersButton"), "usersButton"));
+        }
+    }
+
+    [Fact]
+    public void D10_ManualDistributionAssignsClusterToColumn()
+    {
+        using (var app = new App(options: "{\"isTutorialEnabled\": false, \"autoPosition\": false}"))
+        {
+            app.Wait(0.3);
+            app.Call(Core, "CoreDesktop.ClickedFirstScreen");
+            app.Set(Core + "/loginScreen/login", "UIInput.value", "Admin");
+            app.Call(Core, "UsersManagementDesktop.ClickedLogin");
+            app.ShowUntil(App.Menu + "/unassigDetected", "unassigDetected(?! \\[off\\])");
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Call(Core, "OptionsDesktop.ShowManualDistribution");
+            app.Wait(2);
+            app.Call(Core, "OptionsManualDistrib.ClickedAuto");
+            Assert.Contains("\"master_uid\": \"TMXA\"", app.Read("gp.dat"));
+            app.Call(Core, "OptionsDesktop.HideManualDistribution");
+            app.Call(Core, "CoreDesktop.ShowMainMenu", "false");
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Available\"");
+            app.Call(Core, "OptionsManualDistrib.ClickClear");
+            Assert.DoesNotContain("TMXA", app.Read("gp.dat").Substring(app.Read("gp.dat").IndexOf("assignedGadgets")).Split(']')[0]);
+        }
+    }
+
+    [Fact]
+    public void D11_TestDetailsAndPdf()
+    {
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            app.FinishedTest(0, 0, "S11");
+            app.Call(Core, "MainMenuDesktop.ShowArchive");
+            app.Call(Core, "MainMenuDesktop.ClickedArchiveElement", App.Menu + "/archiveGrid/000");
+            var details = app.Show(Core + "/detailsScreen");
+            Assert.True(App.Active(details, "detailsScreen"));
+            Assert.Contains("sampleLabel {UILabel} text=\"S11\"", details);
+            Assert.Contains("deviceLabel {UILabel} text=\"MX000101\"", details);
+            app.Call(Core, "DetailsDesktop.ClickedPDF");
+            var pdf = app.ResultFiles("*.pdf").Single();
+            Assert.StartsWith("%PDF", File.ReadAllText(pdf).Substring(0, 4));
+            app.Call(Core, "DetailsDesktop.ClickedEmail");
+            Assert.Contains("OpenURL: mailto:", app.Log);
+        }
+    }
+
+    [Fact]
+    public void D12_NewerCodeTableIsDownloadedSavedAndUsed()
+    {
+        using (var server = new CodeServer("{\"version\":\"99\",\"delivery\":\"1\",\"shortCodes\":[\"4242\"],\"longCodes\":[\"0500010304020409\"],\"temperatures\":[\"6700\"]}"))
+        using (var app = new App(options: App.NoTutorial, env: "TELVOMEX_CODES_URL=" + server.Url))
+        {
+            app.Login();
+            app.Until(() => File.Exists(Path.Combine(app.Data, "codes.dat")), "codes.dat");
+            Assert.Contains("4242", app.Read("codes.dat"));
+            app.NewTest(0, 0, "4242", "S12");
+            Assert.Contains("treshhold {UILabel} text=\"50\"", app.Show(App.Wizard + "/confirm"));
+        }
+    }
+
+    [Fact]
+    public void D12_AutoloadOffDownloadsNothing()
+    {
+        using (var server = new CodeServer("{\"version\":\"99\"}"))
+        using (var app = new App(options: "{\"isAutoloadSuspended\": true}", env: "TELVOMEX_CODES_URL=" + server.Url))
+        {
+            app.Login();
+            Assert.Equal(0, server.Requests);
+            Assert.False(File.Exists(Path.Combine(app.Data, "codes.dat")));
+        }
+    }
+
+    [Fact]
+    public void D13_SavedSampleFileReadsBack()
+    {
+        string csv;
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            csv = app.FinishedTest(0, 0, "S13");
+            var copy = Path.Combine(Path.GetTempPath(), Path.GetFileName(csv));
+            File.Copy(csv, copy, true);
+            csv = copy;
+        }
+        Rules.BareCore();
+        var samples = TelvoMex.Samples.Instance;
+        samples.FilePath = csv;
+        Assert.True(samples.Deserialize());
+        var sample = samples.Instances.Single();
+        samples.Clear();
+        File.Delete(csv);
+        Assert.Equal("S13", sample.Barcode);
+        Assert.Equal(80, sample.Points.GetLength(0));
+        Assert.InRange(sample.Points[79, 0].RawY, 8900, 9010);
+    }
+
+    [Fact]
+    public void D14_ScreenImagesAndPdf()
+    {
+        using (var app = new App(options: App.NoTutorial))
+        {
+            app.Login();
+            app.Call(Core, "SetFolderDesktop.ClickedSet");
+            app.Do("key Space");
+            Assert.True(File.Exists(Path.Combine(app.Dir, "temp", "result.png")));
+            var png = app.Call(Core + "/detailsScreen/exportPage", "ExportPage.PrepareImage");
+            Assert.Contains(".png", png);
+            app.Call("/Extras/PdfTest", "PdfTest.MakeScreenshot");
+            app.Until(() => app.ResultFiles("*.pdf").Length == 1, "the PDF");
+        }
+    }
+
+    [Fact]
+    public void D15_TutorialVideoAndBranding()
+    {
+        using (var app = new App())
+        {
+            app.Wait(0.3);
+            var video = "/Extras/VideoControlUiTexture";
+            app.Call(video, "VideoControlUiTexture.PlayVideoUrl", "file:///clip.mp4", video);
+            Assert.Equal("> True", app.Call(video, "VideoPlayer.get_isPlaying").Trim().Split('\n').Last());
+            app.Call(video, "VideoControlUiTexture.PauseVideo");
+            Assert.Equal("> False", app.Call(video, "VideoPlayer.get_isPlaying").Trim().Split('\n').Last());
+            Assert.Contains("legalLabel {UILabel} text=\"", app.Show(Core + "/linkShareController"));
+            Assert.DoesNotContain("legalLabel {UILabel} text=\"\"", app.Show(Core + "/linkShareController"));
+        }
+    }
+
+    [Fact]
+    public void D16_SmallPanels()
+    {
+        using (var app = new App(env: "TELVOMEX_GPS=48.85,2.35"))
+        {
+            app.Wait(0.5);
+            Assert.Contains("text=\"V 1.0\"", app.Show("/Extras/DisplayVersion"));
+            app.Call("/Extras/CoordinatesLocator", "CoordinatesLocator.StartGettingCoords");
+            app.Until(() => app.Log.Contains("48.85"), "the coordinates");
+            app.Call("/Extras/ConfirmButtonScript", "ConfirmButtonScript.ClickedButton");
+            Assert.True(App.Active(app.Show("/Extras/ConfirmButtonScript"), "finalButton"));
+        }
+    }
+
+    [Fact]
+    public void D17_CorporateFormValidatesAndLogsIn()
+    {
+        using (var app = new App(options: "{\"isCorporate\": true}"))
+        {
+            app.Wait(0.3);
+            app.Call(Core, "CoreDesktop.ClickedFirstScreen");
+            var corp = Core + "/corporateLogin";
+            Assert.True(App.Active(app.Show(corp), "corporateLogin"));
+            app.Set(corp + "/email", "UIInput.value", "not-an-email");
+            app.Set(corp + "/phone", "UIInput.value", "+351900000000");
+            app.Call(Core, "CorporateSetupScreen.ValidateAll");
+            var marks = app.Show(corp);
+            Assert.False(App.Active(marks, "email_mark"));
+            Assert.True(App.Active(marks, "phone_mark"));
+            app.Call(Core, "CorporateSetupScreen.ClickedSubmit");
+            Assert.True(App.Active(app.Show(corp), "corporateLogin"));
+            app.Call(Core, "CorporateSetupScreen.ClickedDisableTrue");
+            Assert.Contains("\"isCorporate\": false", app.Read("dv.dat"));
         }
     }
 }

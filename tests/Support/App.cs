@@ -33,10 +33,15 @@ device 1 00A1B2C3D4E50004 MX000202 305 310 45 ready
     readonly List<string> lines = new List<string>();
     int read;
 
-    public App(string devices = Devices, bool mobile = false, params string[] env)
+    // options: the saved options (dv.dat) a former run left, as JSON; null = a first start.
+    public App(string devices = Devices, bool mobile = false, string options = null, params string[] env)
     {
         Dir = Path.Combine(Path.GetTempPath(), "tmxtest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Directory.CreateDirectory(Path.Combine(Dir, "data"));
+        if (options != null)
+        {
+            File.WriteAllText(Path.Combine(Dir, "data", "dv.dat"), options);
+        }
         File.WriteAllText(Path.Combine(Dir, "devices.txt"), devices);
         var bin = AppDomain.CurrentDomain.BaseDirectory;
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "Host.exe") + "\"" + (mobile ? " --mobile" : ""))
@@ -203,6 +208,46 @@ device 1 00A1B2C3D4E50004 MX000202 305 310 45 ready
         Set("/CoreDesktop/loginScreen/password", "UIInput.value", password);
         Call("/CoreDesktop", "UsersManagementDesktop.ClickedLogin");
         ShowUntil(Gadget(0, 0) + "/txt", "text=\"(Available|Ready)\"");
+    }
+
+    public const string Wizard = "/CoreDesktop/newProfileScreen/wizardSlides";
+    public const string NoTutorial = "{\"isTutorialEnabled\": false}";
+
+    public string Results
+    {
+        get { return Path.Combine(Dir, "browse"); }
+    }
+
+    // Save folder chosen in the folder browser, device (column, row) selected, wizard: code, sample name, confirm.
+    public void NewTest(int column, int row, string code, string name)
+    {
+        Call("/CoreDesktop", "SetFolderDesktop.ClickedSet");
+        Call(Gadget(column, row), "GadgetElement.Clicked");
+        Call("/CoreDesktop", "CoreDesktop.ShowNewTest");
+        Set(Wizard + "/code/inputField", "UIInput.value", code);
+        Call(Wizard + "/code", "WizardInputCodeController.Clicked");
+        Wait(0.15);
+        Set(Wizard + "/name/inputField", "UIInput.value", name);
+        Call(Wizard + "/name", "WizardInputNameController.Clicked");
+        Wait(0.15);
+        Call("/CoreDesktop", "NewtestDesktop.ClickedNext");
+        ShowUntil(Gadget(column, row) + "/txt", "text=\"Ready\"");
+    }
+
+    // A whole test on device (column, row): wizard, Start all, measured to the end and saved.
+    public string FinishedTest(int column, int row, string name)
+    {
+        NewTest(column, row, "0011", name);
+        Call("/CoreDesktop/clusterStartStop", "ClusterStartStop.ClickedStartAll");
+        ShowUntil(Gadget(column, row) + "/txt", "Completed");
+        string csv = null;
+        Until(() => (csv = ResultFiles().FirstOrDefault(f => f.Contains("_" + name + "_"))) != null, "the saved test");
+        return csv;
+    }
+
+    public string[] ResultFiles(string pattern = "*.csv")
+    {
+        return Directory.Exists(Results) ? Directory.GetFiles(Results, pattern, SearchOption.AllDirectories) : new string[0];
     }
 
     public string Read(string name)
