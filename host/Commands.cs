@@ -262,6 +262,12 @@ public class Commands
             return go.GetComponents<Component>().FirstOrDefault(t.IsInstanceOfType)
                 ?? throw new ArgumentException("no " + t.Name + " on " + s);
         }
+        if (t == typeof(Vector3))
+        {
+            // "x,y,z": a position, as a drag leaves an object
+            var v = s.Split(',').Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v.Length > 2 ? v[2] : 0);
+        }
         var u = Nullable.GetUnderlyingType(t) ?? t;
         return Convert.ChangeType(s, u, CultureInfo.InvariantCulture);
     }

@@ -146,10 +146,10 @@ namespace TelvoMex
                     }
                     catch{}
 
-                    int iTimeStart = channelInfo[1].IndexOf("Cq:");
-                    int iTimeEnd = channelInfo[1].IndexOf("min");
+                    int iTimeStart = channelInfo[2].IndexOf("Cq:");
+                    int iTimeEnd = channelInfo[2].IndexOf("min");
                     if (iTimeEnd != -1)
-                        sample.ThresholdTimes[i] = (new DateTimeOffset()).AddMinutes(Convert.ToDouble(channelInfo[1].Substring(iTimeStart+3, iTimeEnd- iTimeStart-3)));
+                        sample.ThresholdTimes[i] = (new DateTimeOffset()).AddMinutes(Convert.ToDouble(channelInfo[2].Substring(iTimeStart+3, iTimeEnd- iTimeStart-3)));
                 }
                 {
                     var state = records[index];

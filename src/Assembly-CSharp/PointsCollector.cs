@@ -26,7 +26,7 @@ public class PointsCollector : IPointsCollector {
     {
         CoreDesktop c = CoreDesktop.Self;
         c.LpMultiThread.SetPointCounter(new TelvoMex.SAddress { sSerial = _sSerial, nAddress = _nAddress }, 0, 0);
-        c.LpMultiThread.GetPointsRemains(new TelvoMex.SAddress { sSerial = _sSerial, nAddress = _nAddress }, 0, 65535, out points, out cntPoints);
+        c.LpMultiThread.GetPoints(new TelvoMex.SAddress { sSerial = _sSerial, nAddress = _nAddress }, 0, 0, 65535, out points, out cntPoints);
         StoreData(_uid, points);
     }
     private void StoreData(string uid, ushort[,] points)

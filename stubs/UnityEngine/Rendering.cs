@@ -159,6 +159,8 @@ namespace UnityEngine
     {
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
 
+        internal Material() { } // a material asset of the scene (made by the host)
+
         public Material(Material source)
         {
             name = source.name;

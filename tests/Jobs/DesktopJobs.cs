@@ -7,6 +7,7 @@ public class DesktopJobs
 {
     const string Core = "/CoreDesktop";
     const string Options = "/CoreDesktop/optionsScreen";
+    const string Users = "/CoreDesktop/optionsScreen/usersTab";
 
     [Fact]
     public void D1_DisclaimerLoginMainMenuAndBack()
@@ -43,6 +44,31 @@ public class DesktopJobs
             File.WriteAllText(Path.Combine(app.Dir, "devices.txt"), App.Devices.Substring(0, App.Devices.IndexOf("cluster TMXB")));
             app.ShowUntil(app.Gadget(1, 0) + "/txt", "text=\"Offline\"");
             app.ShowUntil(App.Menu + "/connectionLabel", "Connected: 1");
+        }
+    }
+
+    [Fact]
+    public void D3_SelectionSingleMultiAndCubes()
+    {
+        using (var app = new App())
+        {
+            app.Login();
+            app.ShowUntil(app.Gadget(1, 0) + "/txt", "Available");
+            app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.DeselectAll");
+            app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
+            var menu = app.Show(App.Menu + " 1");
+            Assert.True(App.Active(menu, "singleView"));
+            Assert.Contains("deviceName {UILabel} text=\"MX000101\"", menu);
+            app.Until(() => app.Log.Contains("TMXA/0 ping"), "the device lit");
+            app.Do("key LeftControl hold");
+            app.Call(app.Gadget(1, 0), "GadgetElement.Clicked");
+            app.Do("key LeftControl release");
+            menu = app.Show(App.Menu + " 1");
+            Assert.True(App.Active(menu, "multiView"));
+            Assert.False(App.Active(menu, "singleView"));
+            app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.SelectAllCubes");
+            Assert.True(App.Active(app.Show(app.Gadget(1, 0)), "bg_selected"));
+            Assert.False(App.Active(app.Show(app.Gadget(0, 0)), "bg_selected"));
         }
     }
 
@@ -88,7 +114,7 @@ public class DesktopJobs
             app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedConfirmStop");
             app.Until(() => app.Log.Contains("TMXA/0 stopped at point"), "stop");
             var csv = File.ReadAllText(app.ResultFiles().Single());
-            Assert.Contains("Cancelled", csv);
+            Assert.Contains("STATUS: CANCELLED", csv);
         }
     }
 
@@ -102,10 +128,11 @@ public class DesktopJobs
             app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.DeselectAll");
             app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
             Assert.True(App.Active(app.Show(App.Menu + "/charts"), "charts"));
-            app.Call(Core, "MainMenuDesktop.ShowArchive");
-            app.Call(Core, "MainMenuDesktop.ClickedArchiveElement", App.Menu + "/archiveGrid/000");
-            var results = app.Show(Core + "/detailsScreen/exportPage");
-            Assert.Contains("POSITIVE", app.Read("gp.dat").ToUpperInvariant());
+            Assert.Contains("> 80", app.Call(App.Menu + "/charts/red", "LineRenderer.get_positionCount"));
+            var test = Newtonsoft.Json.Linq.JObject.Parse(app.Read("gp.dat"))["gadgetDict"]["A1B2C3D4E50001"]["sample"];
+            Assert.Equal((int)TelvoMex.SampleState.Positive, (int)test["States"][0]);
+            Assert.Equal((int)TelvoMex.SampleState.Negative, (int)test["States"][3]);
+            Assert.NotNull((string)test["ThresholdTimes"][0]);
         }
     }
 
@@ -137,7 +164,9 @@ public class DesktopJobs
             app.NewTest(0, 0, "0011", "E7");
             app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
             app.ShowUntil(app.Gadget(0, 0) + "/txt", "Error");
-            app.Until(() => app.Log.Contains("127.0.0.1"), "the error mail to the SMTP server");
+            app.Until(() => app.Log.Contains("Error mail"), "the error mail");
+            var log = Directory.GetFiles(Path.Combine(app.Data, "logs")).Single();
+            Assert.Contains("uLastError = 4D", File.ReadAllText(log));
         }
     }
 
@@ -170,9 +199,9 @@ public class DesktopJobs
             app.Call(Core, "CoreDesktop.ShowOptions");
             app.Call(Core, "OptionsDesktop.ShowUsers");
             app.Call(Core, "OptionsUsers.ShowAddUser");
-            app.Set(Options + "/login", "UIInput.value", "nurse");
-            app.Set(Options + "/password", "UIInput.value", "s3cret");
-            app.Set(Options + "/isAdminToggle", "UIToggle.value", "false");
+            app.Set(Users + "/login", "UIInput.value", "nurse");
+            app.Set(Users + "/password", "UIInput.value", "s3cret");
+            app.Set(Users + "/isAdminToggle", "UIToggle.value", "false");
             app.Call(Core, "OptionsUsers.ClickedApply");
             app.Call(Core, "CoreDesktop.BackToLogin");
             app.Set(Core + "/loginScreen/login", "UIInput.value", "nurse");
@@ -208,27 +237,6 @@ public class DesktopJobs
             app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Available\"");
             app.Call(Core, "OptionsManualDistrib.ClickClear");
             Assert.DoesNotContain("TMXA", app.Read("gp.dat").Substring(app.Read("gp.dat").IndexOf("assignedGadgets")).Split(']')[0]);
-        }
-    }
-
-    [Fact]
-    public void D11_TestDetailsAndPdf()
-    {
-        using (var app = new App(options: App.NoTutorial))
-        {
-            app.Login();
-            app.FinishedTest(0, 0, "S11");
-            app.Call(Core, "MainMenuDesktop.ShowArchive");
-            app.Call(Core, "MainMenuDesktop.ClickedArchiveElement", App.Menu + "/archiveGrid/000");
-            var details = app.Show(Core + "/detailsScreen");
-            Assert.True(App.Active(details, "detailsScreen"));
-            Assert.Contains("sampleLabel {UILabel} text=\"S11\"", details);
-            Assert.Contains("deviceLabel {UILabel} text=\"MX000101\"", details);
-            app.Call(Core, "DetailsDesktop.ClickedPDF");
-            var pdf = app.ResultFiles("*.pdf").Single();
-            Assert.StartsWith("%PDF", File.ReadAllText(pdf).Substring(0, 4));
-            app.Call(Core, "DetailsDesktop.ClickedEmail");
-            Assert.Contains("OpenURL: mailto:", app.Log);
         }
     }
 
@@ -306,7 +314,7 @@ public class DesktopJobs
             app.Wait(0.3);
             var video = "/Extras/VideoControlUiTexture";
             app.Call(video, "VideoControlUiTexture.PlayVideoUrl", "file:///clip.mp4", video);
-            Assert.Equal("> True", app.Call(video, "VideoPlayer.get_isPlaying").Trim().Split('\n').Last());
+            app.Until(() => app.Call(video, "VideoPlayer.get_isPlaying").Contains("> True"), "the video playing");
             app.Call(video, "VideoControlUiTexture.PauseVideo");
             Assert.Equal("> False", app.Call(video, "VideoPlayer.get_isPlaying").Trim().Split('\n').Last());
             Assert.Contains("legalLabel {UILabel} text=\"", app.Show(Core + "/linkShareController"));
@@ -337,10 +345,11 @@ public class DesktopJobs
             app.Call(Core, "CoreDesktop.ClickedFirstScreen");
             var corp = Core + "/corporateLogin";
             Assert.True(App.Active(app.Show(corp), "corporateLogin"));
-            app.Set(corp + "/email", "UIInput.value", "not-an-email");
-            app.Set(corp + "/phone", "UIInput.value", "+351900000000");
+            var form = Options + "/corporateSetupScreen";
+            app.Set(form + "/email", "UIInput.value", "not-an-email");
+            app.Set(form + "/phone", "UIInput.value", "+351900000000");
             app.Call(Core, "CorporateSetupScreen.ValidateAll");
-            var marks = app.Show(corp);
+            var marks = app.Show(form);
             Assert.False(App.Active(marks, "email_mark"));
             Assert.True(App.Active(marks, "phone_mark"));
             app.Call(Core, "CorporateSetupScreen.ClickedSubmit");

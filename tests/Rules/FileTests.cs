@@ -84,11 +84,7 @@ public class FileTests : IDisposable
         Assert.Equal(SampleStatus.Finished, back.Status);
         Assert.Equal(ChannelType.FluA, back.Channels[2]);
         Assert.Null(back.ThresholdTimes[1]);
-        if (extension == ".lpd")
-        {
-            // The CSV reader looks for "Cq:" in the field after the name, which the writer leaves empty.
-            Assert.Equal(17, back.ThresholdTimes[0].Value.Minute);
-        }
+        Assert.Equal(17, back.ThresholdTimes[0].Value.Minute);
         Assert.Equal(1302, back.Points[2, 3].RawY);
     }
 

@@ -37,6 +37,7 @@ public class SceneRules : IClassFixture<LoggedIn>
 {
     const string Core = "/CoreDesktop";
     const string Options = "/CoreDesktop/optionsScreen";
+    const string Users = "/CoreDesktop/optionsScreen/usersTab";
     readonly LoggedIn scene;
     readonly App app;
 
@@ -98,11 +99,11 @@ public class SceneRules : IClassFixture<LoggedIn>
         Localization.language = "English";
         app.Call(Core, "OptionsDesktop.ShowUsers");
         app.Call(Core, "OptionsUsers.ShowAddUser");
-        app.Set(Options + "/login", "UIInput.value", login);
-        app.Set(Options + "/password", "UIInput.value", password);
+        app.Set(Users + "/login", "UIInput.value", login);
+        app.Set(Users + "/password", "UIInput.value", password);
         app.Call(Core, "OptionsUsers.ClickedApply");
         var users = (JArray)scene.Saved("gp.dat")["users"];
-        var error = app.Show(Options + "/errorTween");
+        var error = app.Show(Users + "/errorTween");
         if (errorKey == null)
         {
             Assert.Contains(users, u => (string)u["username"] == login && (string)u["userpassword"] == TelvomexUtils.GetMd5Hash(password));
@@ -121,8 +122,8 @@ public class SceneRules : IClassFixture<LoggedIn>
     public void AdminCannotBeDeleted()
     {
         app.Call(Core, "OptionsDesktop.ShowUsers");
-        app.Call(Options + "/grid/0", "UserPlaskController.ClickedDelete");
-        Assert.False(App.Active(app.Show(Options + "/panelDelete"), "panelDelete"));
+        app.Call(Users + "/grid/0", "UserPlaskController.ClickedDelete");
+        Assert.False(App.Active(app.Show(Users + "/panelDelete"), "panelDelete"));
     }
 
     // Manual mode: no code slide; the code is built from the options (threshold, time), its check digit not checked.

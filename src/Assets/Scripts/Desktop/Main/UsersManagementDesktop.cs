@@ -28,7 +28,11 @@ public class UsersManagementDesktop : MonoBehaviour
             if (!right)
                 break;
 
-            MainDataStorage.self.progress.currentUser = user;
+            // currentUser also holds the corporate data (CorporateSetupScreen), so it is not the list's entry
+            UserData current = MainDataStorage.self.progress.currentUser ?? new UserData();
+            current.username = user.username;
+            current.isAdmin = user.isAdmin;
+            MainDataStorage.self.progress.currentUser = current;
             CoreDesktop.Self.isLogged = true;
             MainDataStorage.self.SaveGameProgress();
             password.value = "";
