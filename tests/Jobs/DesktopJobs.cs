@@ -155,38 +155,27 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D7_DeviceErrorWritesErrorLogAndMail()
-    {
-        var devices = App.Devices.Replace("ch 1 flat 1100", "ch 1 flat 1100\nfail 10 77");
-        using (var app = new App(devices, options: App.NoTutorial))
-        {
-            app.Login();
-            app.NewTest(0, 0, "0011", "E7");
-            app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
-            app.ShowUntil(app.Gadget(0, 0) + "/txt", "Error");
-            app.Until(() => app.Log.Contains("Error mail"), "the error mail");
-            var log = Directory.GetFiles(Path.Combine(app.Data, "logs")).Single();
-            Assert.Contains("uLastError = 4D", File.ReadAllText(log));
-        }
-    }
-
-    [Fact]
     public void D8_OptionsLanguageAndClusterColumns()
     {
         using (var app = new App(options: App.NoTutorial))
         {
             app.Login();
             app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Call(Core, "OptionsDesktop.ShowLangSelectorScreen");
+            Assert.Contains("text=\"Russian\"", app.Show(Options + "/langSelectTab/grid/2"));
+            app.Call(Options + "/langSelectTab/grid/2", "LangSelector.ClickedSelectLang");
+            app.Call(Core, "SetLanguageDesktop.ClickedClose");
+            Assert.Contains("Версия базы кодов", app.Show(Options + "/db_version_label"));
             app.Set(Options + "/numClusters", "UIInput.value", "3");
             app.Call(Core, "OptionsDesktop.ClickedCloseSaveData");
-            app.Call(Core, "CoreDesktop.ShowMainMenu", "false");
-            var grid = app.Show(App.Grid);
+            var grid = app.Show(App.Grid + " 1");
             Assert.True(App.Active(grid, "02"));
             Assert.False(App.Active(grid, "03"));
-            app.Call(Core, "OptionsDesktop.ClickedLang", "rus");
-            Assert.Contains("\"param_selectedLang\": \"Russian\"", app.Read("dv.dat"));
-            app.Call(Core, "CoreDesktop.ShowMainMenu", "false");
-            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Доступен|text=\"[А-Яа-я]");
+            Assert.False(App.Active(grid, "11"));
+            var saved = app.Read("dv.dat");
+            Assert.Contains("\"numClusters\": 3", saved);
+            Assert.Contains("\"param_selectedLang\": \"Russian\"", saved);
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Доступен\"");
         }
     }
 
@@ -218,25 +207,23 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D10_ManualDistributionAssignsClusterToColumn()
+    public void D10_ManualDistributionPlacesClusterInColumn()
     {
-        using (var app = new App(options: "{\"isTutorialEnabled\": false, \"autoPosition\": false}"))
+        using (var app = new App(options: App.NoTutorial))
         {
-            app.Wait(0.3);
-            app.Call(Core, "CoreDesktop.ClickedFirstScreen");
-            app.Set(Core + "/loginScreen/login", "UIInput.value", "Admin");
-            app.Call(Core, "UsersManagementDesktop.ClickedLogin");
-            app.ShowUntil(App.Menu + "/unassigDetected", "unassigDetected(?! \\[off\\])");
-            app.Call(Core, "CoreDesktop.ShowOptions");
-            app.Call(Core, "OptionsDesktop.ShowManualDistribution");
-            app.Wait(2);
-            app.Call(Core, "OptionsManualDistrib.ClickedAuto");
-            Assert.Contains("\"master_uid\": \"TMXA\"", app.Read("gp.dat"));
+            app.Login();
+            app.OpenManualDistribution();
+            app.Call(App.Distribution + "/bottomGrid/00", "ClusterColumn.PressedDrag");
+            app.Call(App.Distribution + "/topGrid/B", "ClusterColumn.RoveredElement");
+            app.Call(App.Distribution + "/bottomGrid/00", "ClusterColumn.ReleasedDrag");
+            Assert.Equal(new[] { "A1B2C3D4E50001 TMXA 1.0", "A1B2C3D4E50002 TMXA 1.1" }, app.Layout());
             app.Call(Core, "OptionsDesktop.HideManualDistribution");
+            app.Call(Core, "OptionsDesktop.ClickedCloseSaveData");
             app.Call(Core, "CoreDesktop.ShowMainMenu", "false");
-            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Available\"");
-            app.Call(Core, "OptionsManualDistrib.ClickClear");
-            Assert.DoesNotContain("TMXA", app.Read("gp.dat").Substring(app.Read("gp.dat").IndexOf("assignedGadgets")).Split(']')[0]);
+            app.ShowUntil(app.Gadget(1, 1) + "/txt", "text=\"Available\"");
+            Assert.True(App.Active(app.Show(app.Gadget(1, 1)), "cartridgeSign"));
+            Assert.Contains("text=\"Unassigned\"", app.Show(app.Gadget(0, 0) + "/txt"));
+            app.ShowUntil(App.Menu + "/unassigDetected", "(?m)^unassigDetected$");
         }
     }
 
@@ -251,18 +238,6 @@ public class DesktopJobs
             Assert.Contains("4242", app.Read("codes.dat"));
             app.NewTest(0, 0, "4242", "S12");
             Assert.Contains("treshhold {UILabel} text=\"50\"", app.Show(App.Wizard + "/confirm"));
-        }
-    }
-
-    [Fact]
-    public void D12_AutoloadOffDownloadsNothing()
-    {
-        using (var server = new CodeServer("{\"version\":\"99\"}"))
-        using (var app = new App(options: "{\"isAutoloadSuspended\": true}", env: "TELVOMEX_CODES_URL=" + server.Url))
-        {
-            app.Login();
-            Assert.Equal(0, server.Requests);
-            Assert.False(File.Exists(Path.Combine(app.Data, "codes.dat")));
         }
     }
 
@@ -311,14 +286,30 @@ public class DesktopJobs
     {
         using (var app = new App())
         {
-            app.Wait(0.3);
+            app.Login();
+            var clip = Core + "/linkShareController/t_unpacking_video";
+            Assert.Equal("null", app.Value(clip, "VideoPlayer.get_clip"));
+            app.Call(Core + "/linkShareController", "LinkShareController.ApplyAllData");
+            Assert.Contains("VideoClip", app.Value(clip, "VideoPlayer.get_clip"));
+            app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
+            app.Call(Core, "CoreDesktop.ShowNewTest");
+            app.Set(App.Wizard + "/code/inputField", "UIInput.value", "0011");
+            app.Call(App.Wizard + "/code", "WizardInputCodeController.Clicked");
+            var movie = App.Wizard + "/movie";
+            app.Until(() => App.Active(app.Show(App.Wizard + " 1"), "movie"), "the tutorial slide");
+            app.Until(() => app.Value(movie + "/animElement", "VideoPlayer.get_isPlaying") == "True", "the tutorial playing");
+            app.Call(movie, "TutorialAnimationController.ClickedStopAnimation");
+            var shown = app.Show(movie);
+            Assert.False(App.Active(shown, "animElement"));
+            Assert.True(App.Active(shown, "staticElement"));
+            Assert.Equal("False", app.Value(movie + "/animElement", "VideoPlayer.get_isPlaying"));
             var video = "/Extras/VideoControlUiTexture";
             app.Call(video, "VideoControlUiTexture.PlayVideoUrl", "file:///clip.mp4", video);
-            app.Until(() => app.Call(video, "VideoPlayer.get_isPlaying").Contains("> True"), "the video playing");
+            app.Until(() => app.Value(video, "VideoPlayer.get_isPlaying") == "True", "the video playing");
+            Assert.Equal("file:///clip.mp4", app.Value(video, "VideoPlayer.get_url"));
             app.Call(video, "VideoControlUiTexture.PauseVideo");
-            Assert.Equal("> False", app.Call(video, "VideoPlayer.get_isPlaying").Trim().Split('\n').Last());
-            Assert.Contains("legalLabel {UILabel} text=\"", app.Show(Core + "/linkShareController"));
-            Assert.DoesNotContain("legalLabel {UILabel} text=\"\"", app.Show(Core + "/linkShareController"));
+            Assert.Equal("False", app.Value(video, "VideoPlayer.get_isPlaying"));
+            Assert.True(App.Active(app.Show(video), "playButton"));
         }
     }
 

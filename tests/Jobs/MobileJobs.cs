@@ -111,20 +111,32 @@ public class MobileJobs
         }
     }
 
+    // The phone lists more than the first device only in debug mode (a long press in the options), after a reconnection.
     [Fact]
     public void M4_ScrollBetweenDevicesAndDeselect()
     {
         using (var app = Phone())
         {
-            app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.DeselectAll");
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Call(Core, "OptionsDesktop.StartLongDebugClick");
+            app.Until(() => App.Active(app.Show("/CoreDesktop/optionsScreen/listOfObjectsToDebug"), "00"), "debug mode", 30);
+            app.Call(Core, "OptionsDesktop.EndLongDebugClick");
+            app.Call(Core, "OptionsDesktop.ClickedCloseSaveData");
+            app.Call(Core, "MainMenuDesktop.ClickedDisconnect");
+            app.ShowUntil(app.Gadget(0, 1) + "/txt", "Available\"", 30);
+            var scroll = Core + "/mobileScrollHelper";
+            app.Call(scroll, "MobileScrollHelper.MobileClickedDeselect");
             app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
             Assert.Contains("MX000101", app.Show(App.Menu + "/deviceName"));
-            app.Call(Core + "/mobileScrollHelper", "MobileScrollHelper.MobileClickedScrollRight");
-            app.ShowUntil(App.Menu + "/deviceName", "MX000102");
-            app.Call(Core + "/mobileScrollHelper", "MobileScrollHelper.MobileClickedScrollLeft");
-            app.ShowUntil(App.Menu + "/deviceName", "MX000101");
-            app.Call(Core + "/mobileScrollHelper", "MobileScrollHelper.MobileClickedDeselect");
-            Assert.False(App.Active(app.Show(App.Menu + "/panel"), "panel"));
+            app.Call(scroll, "MobileScrollHelper.MobileClickedScrollRight");
+            Assert.Contains("MX000102", app.Show(App.Menu + "/deviceName"));
+            Assert.True(App.Active(app.Show(app.Gadget(0, 1)), "bg_selected"));
+            Assert.False(App.Active(app.Show(app.Gadget(0, 0)), "bg_selected"));
+            app.Call(scroll, "MobileScrollHelper.MobileClickedScrollLeft");
+            Assert.Contains("MX000101", app.Show(App.Menu + "/deviceName"));
+            app.Call(scroll, "MobileScrollHelper.MobileClickedDeselect");
+            Assert.False(App.Active(app.Show(app.Gadget(0, 0)), "bg_selected"));
+            Assert.False(App.Active(app.Show(app.Gadget(0, 1)), "bg_selected"));
         }
     }
 

@@ -188,10 +188,18 @@ device 1 00A1B2C3D4E50004 MX000202 305 310 45 ready
         return shown.Split('\n').FirstOrDefault(l => Regex.IsMatch(l, @"^\s*" + Regex.Escape(name) + @"( |$)")) ?? "";
     }
 
+    // Whether the object named name in a show is active; fails when the show has no such object.
     public static bool Active(string shown, string name)
     {
         var l = Line(shown, name);
-        return l != "" && !l.Contains("[off]");
+        Assert.True(l != "", name + " not in\n" + shown);
+        return !l.Contains("[off]");
+    }
+
+    // What a call of a method with a result answers (its "> " line).
+    public string Value(string path, string member, params string[] args)
+    {
+        return Call(path, member, args).TrimEnd().Split('\n').Last().Substring(2);
     }
 
     public string Gadget(int column, int row)
@@ -208,6 +216,26 @@ device 1 00A1B2C3D4E50004 MX000202 305 310 45 ready
         Set("/CoreDesktop/loginScreen/password", "UIInput.value", password);
         Call("/CoreDesktop", "UsersManagementDesktop.ClickedLogin");
         ShowUntil(Gadget(0, 0) + "/txt", "text=\"(Available|Ready)\"");
+    }
+
+    public const string Distribution = "/CoreDesktop/optionsScreen/manualDistributionTab";
+
+    // Options: automatic placement off, then the manual distribution screen with both described clusters unplaced.
+    public void OpenManualDistribution()
+    {
+        Call("/CoreDesktop", "CoreDesktop.ShowOptions");
+        Set("/CoreDesktop/optionsScreen/autoDistrib", "UIToggle.value", "false");
+        Call("/CoreDesktop", "OptionsDesktop.ClickedToggleButton");
+        Call("/CoreDesktop", "OptionsDesktop.ClickedManualDictribution");
+        ShowUntil(Distribution + "/bottomGrid 1", @"\n  01 \{");
+    }
+
+    // The saved layout (gp.dat): "uid cluster column.position" a placed device.
+    public string[] Layout()
+    {
+        return Newtonsoft.Json.Linq.JObject.Parse(Read("gp.dat"))["assignedGadgets"]
+            .Select(g => g["uid"] + " " + ((string)g["master_uid"]).TrimEnd('\0') + " " + g["clusterPosition"] + "." + g["positionInCluster"])
+            .OrderBy(x => x).ToArray();
     }
 
     public const string Wizard = "/CoreDesktop/newProfileScreen/wizardSlides";
