@@ -1,6 +1,6 @@
 using UnityEngine;
 
-// The time axis under a chart: evenly spaced labels from 0 to the time of the last point (m:ss).
+// The time axis under a chart: evenly spaced labels from 0 to the time of the last point (mm:ss).
 public class TimeControl : MonoBehaviour
 {
     public UILabel[] labels;
@@ -11,7 +11,7 @@ public class TimeControl : MonoBehaviour
         for (int i = 0; i < labels.Length; i++)
         {
             int seconds = labels.Length > 1 ? total * i / (labels.Length - 1) : total;
-            labels[i].text = (seconds / 60) + ":" + (seconds % 60).ToString("00");
+            labels[i].text = BasicTools.SecondsToTimecode(seconds);
         }
     }
 }
