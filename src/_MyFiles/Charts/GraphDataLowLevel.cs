@@ -15,7 +15,7 @@ public class GraphDataLowLevel : MonoBehaviour
         maxPoints = max;
     }
 
-    // Takes count points of one channel; a threshold line is one value drawn across the box.
+    // Takes count points of one channel (a threshold line is one value across the box); FinalizeData draws them.
     public float SetData(TelvoMex.Point[,] points, int channel, int count, bool isRaw, bool isThreshold)
     {
         int n = points == null ? 0 : System.Math.Min(count, points.GetLength(0));
@@ -39,7 +39,6 @@ public class GraphDataLowLevel : MonoBehaviour
         float max = 0f;
         foreach (float v in values)
             max = Mathf.Max(max, v);
-        FinalizeData(max);
         return max;
     }
 
