@@ -74,7 +74,6 @@ internal static class DeviceLink
     // (at most maxData bytes); null when the cluster is gone, empty when no reply is due yet.
     public static byte[] Transact(IntPtr dev, byte[] packet, int maxData)
     {
-        hid_free_enumeration(hid_enumerate(Vid, Pid)); // a changed description applies now, as a radio link sees it
         if (!Write(dev, packet))
             return null;
         byte[] first = Read(dev, 0);

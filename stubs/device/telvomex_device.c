@@ -663,6 +663,7 @@ static int take_packet(Handle *h, const uint8_t *p)
 {
     int offset = get16(p), total = get16(p + 2), cnt = p[4], err;
     Out o;
+    refresh(); // a changed description applies at the next request, as a plugged or pulled cable does
     if (!h->cl->present)
         return -1;
     if (cnt > PACKET_DATA || total == 0 || total > MAX_REQUEST || offset + cnt > total)
