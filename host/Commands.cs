@@ -39,14 +39,6 @@ public class Commands
         while (clock.Elapsed.TotalSeconds < end && !Player.Quitting);
     }
 
-    public static void Frames(int count)
-    {
-        for (int i = 0; i < count && !Player.Quitting; i++)
-        {
-            Tick();
-        }
-    }
-
     // "/Root/Child/..." by GameObject names, the first match at each step.
     public static GameObject Find(string path)
     {
