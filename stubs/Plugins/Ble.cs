@@ -3,6 +3,7 @@
 // whole reply comes back in one notification of the subscribed characteristic, on the main thread.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using UnityEngine;
 
 public class DeviceObject
@@ -43,6 +44,7 @@ public static class BluetoothLEHardwareInterface
     }
 
     static bool scanning;
+    static int scans;
     static readonly Dictionary<string, string> found = new Dictionary<string, string>();
     static readonly Dictionary<string, Peripheral> connected = new Dictionary<string, Peripheral>();
 
@@ -80,19 +82,31 @@ public static class BluetoothLEHardwareInterface
         scanning = true;
         if (serviceUUIDs != null && serviceUUIDs.Length > 0 && !Array.Exists(serviceUUIDs, s => Same(s, Service)))
             return;
-        foreach (string serial in DeviceLink.Clusters())
+        int scan = ++scans;
+        // Until StopScan (or the next scan), each cluster is reported when it appears, also when it comes back.
+        new Thread(() =>
         {
-            string address = AddressOf(serial), name = "Telvomex " + serial;
-            found[address] = serial;
-            Player.Post(() =>
+            var seen = new List<string>();
+            while (scanning && scan == scans)
             {
-                if (!scanning)
-                    return;
-                if (!rssiOnly)
-                    action?.Invoke(address, name);
-                actionAdvertisingInfo?.Invoke(address, name, -60, new byte[0]);
-            });
-        }
+                List<string> now = DeviceLink.Clusters();
+                foreach (string serial in now.FindAll(s => !seen.Contains(s)))
+                {
+                    string address = AddressOf(serial), name = "Telvomex " + serial;
+                    Player.Post(() =>
+                    {
+                        if (!scanning || scan != scans)
+                            return;
+                        found[address] = serial;
+                        if (!rssiOnly)
+                            action?.Invoke(address, name);
+                        actionAdvertisingInfo?.Invoke(address, name, -60, new byte[0]);
+                    });
+                }
+                seen = now;
+                Thread.Sleep(300);
+            }
+        }) { IsBackground = true }.Start();
     }
 
     public static void StopScan()

@@ -83,6 +83,9 @@ public class DesktopJobs
             app.Set(App.Wizard + "/code/inputField", "UIInput.value", "0011");
             app.Call(App.Wizard + "/code", "WizardInputCodeController.Clicked");
             app.Wait(0.15);
+            app.Do("key Return");
+            app.Wait(0.15);
+            Assert.False(App.Active(app.Show(App.Wizard + " 1"), "confirm"));
             app.Call(App.Wizard + "/name", "WizardInputNameController.Clicked");
             Assert.Contains("sample name", app.Show(Core + "/newProfileScreen/debugText"));
             app.Set(App.Wizard + "/name/inputField", "UIInput.value", "S1");
@@ -106,15 +109,18 @@ public class DesktopJobs
         using (var app = new App(options: App.NoTutorial, env: "TELVOMEX_POINT_SECONDS=0.5"))
         {
             app.Login();
+            app.NewTest(1, 0, "0011", "S5c");
             app.NewTest(0, 0, "0011", "S5");
             app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
             app.ShowUntil(app.Gadget(0, 0) + "/txt", "In progress");
+            app.ShowUntil(app.Gadget(1, 0) + "/txt", "In progress");
             app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStopAll");
             Assert.Empty(app.ResultFiles());
             app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedConfirmStop");
-            app.Until(() => app.Log.Contains("TMXA/0 stopped at point"), "stop");
-            var csv = File.ReadAllText(app.ResultFiles().Single());
-            Assert.Contains("STATUS: CANCELLED", csv);
+            app.Until(() => app.Log.Contains("TMXA/0 stopped at point") && app.Log.Contains("TMXB/0 stopped at point"), "stop");
+            app.ShowUntil(app.Gadget(1, 0) + "/txt", "text=\"Ready\"");
+            Assert.All(app.ResultFiles(), f => Assert.Contains("STATUS: CANCELLED", File.ReadAllText(f)));
+            Assert.Equal(2, app.ResultFiles().Length);
         }
     }
 
@@ -128,6 +134,7 @@ public class DesktopJobs
             app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.DeselectAll");
             app.Call(app.Gadget(0, 0), "GadgetElement.Clicked");
             Assert.True(App.Active(app.Show(App.Menu + "/charts"), "charts"));
+            Assert.Contains("text=\"100%\"", app.Show(App.Menu + "/percentLabel"));
             Assert.Contains("> 80", app.Call(App.Menu + "/charts/red", "LineRenderer.get_positionCount"));
             var test = Newtonsoft.Json.Linq.JObject.Parse(app.Read("gp.dat"))["gadgetDict"]["A1B2C3D4E50001"]["sample"];
             Assert.Equal((int)TelvoMex.SampleState.Positive, (int)test["States"][0]);
@@ -214,6 +221,9 @@ public class DesktopJobs
             app.Login();
             app.OpenManualDistribution();
             app.Call(App.Distribution + "/bottomGrid/00", "ClusterColumn.PressedDrag");
+            app.Call(App.Distribution + "/bottomGrid/00", "ClusterColumn.ReleasedDrag");
+            Assert.DoesNotMatch(@"drop_sensor(?! .*\[off\])", app.Show(App.Distribution + "/topGrid"));
+            app.Call(App.Distribution + "/bottomGrid/00", "ClusterColumn.PressedDrag");
             app.Call(App.Distribution + "/topGrid/B", "ClusterColumn.RoveredElement");
             app.Call(App.Distribution + "/bottomGrid/00", "ClusterColumn.ReleasedDrag");
             Assert.Equal(new[] { "A1B2C3D4E50001 TMXA 1.0", "A1B2C3D4E50002 TMXA 1.1" }, app.Layout());
@@ -253,12 +263,7 @@ public class DesktopJobs
             File.Copy(csv, copy, true);
             csv = copy;
         }
-        Rules.BareCore();
-        var samples = TelvoMex.Samples.Instance;
-        samples.FilePath = csv;
-        Assert.True(samples.Deserialize());
-        var sample = samples.Instances.Single();
-        samples.Clear();
+        var sample = Rules.ReadSample(csv);
         File.Delete(csv);
         Assert.Equal("S13", sample.Barcode);
         Assert.Equal(80, sample.Points.GetLength(0));

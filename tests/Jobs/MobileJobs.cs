@@ -21,12 +21,19 @@ public class MobileJobs
         return app;
     }
 
+    // The cluster is switched on after the scan started.
     [Fact]
     public void M1_ConnectsScansAndPollsStatus()
     {
-        using (var app = Phone())
+        using (var app = new App("", true))
         {
+            app.Wait(0.3);
+            app.Call(Core, "CoreDesktop.ClickedFirstScreen");
+            app.Wait(1);
+            File.WriteAllText(Path.Combine(app.Dir, "devices.txt"), One);
+            app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Available\"");
             Assert.Contains("Connected to Telvomex TMXM", app.Log);
+            Assert.False(App.Active(app.Show(App.Menu + "/NoGPS"), "NoGPS"));
             Assert.True(App.Active(app.Show(Core + "/stateManager/selectedDevice"), "selectedDevice"));
             Assert.False(App.Active(app.Show(Core + "/stateManager/connection"), "connection"));
         }
@@ -104,6 +111,10 @@ public class MobileJobs
             var details = app.Show(Core + "/detailsScreen");
             Assert.Contains("sampleLabel {UILabel} text=\"P11\"", details);
             Assert.Contains("deviceLabel {UILabel} text=\"MX000101\"", details);
+            var saved = app.Value(Core, "DetailsDesktop.ClickedSaveResultsBluetooth", Path.Combine(app.Dir, "saved"));
+            var sample = Rules.ReadSample(saved);
+            Assert.Equal(80, sample.Points.GetLength(0));
+            Assert.Equal(TelvoMex.SampleStatus.Finished, sample.Status);
             app.Call(Core, "DetailsDesktop.ClickedPDF");
             Assert.StartsWith("%PDF", File.ReadAllText(app.ResultFiles("*.pdf").First()).Substring(0, 4));
             app.Call(Core, "DetailsDesktop.ClickedEmail");

@@ -75,9 +75,7 @@ public class FileTests : IDisposable
         samples.FilePath = Path.Combine(dir, "s" + extension);
         Assert.True(samples.Serialize());
         samples.Clear();
-        Assert.True(samples.Deserialize());
-        var back = Assert.Single(samples.Instances);
-        samples.Clear();
+        var back = Rules.ReadSample(samples.FilePath);
         Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9), back.DateTimeStart);
         Assert.Equal("S-1", back.Barcode);
         Assert.Equal(120, back.Threshold);

@@ -1,9 +1,11 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
 using UnityEngine;
+using Xunit;
 
 public static class Rules
 {
@@ -15,6 +17,18 @@ public static class Rules
             var core = new GameObject("core").AddComponent<CoreDesktop>();
             typeof(CoreDesktop).GetField("_self", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, core);
         }
+    }
+
+    // A results CSV read back by the project's reader (Samples), as the program loads it.
+    public static TelvoMex.Sample ReadSample(string csv)
+    {
+        BareCore();
+        var samples = TelvoMex.Samples.Instance;
+        samples.FilePath = csv;
+        Assert.True(samples.Deserialize());
+        var sample = samples.Instances.Single();
+        samples.Clear();
+        return sample;
     }
 }
 

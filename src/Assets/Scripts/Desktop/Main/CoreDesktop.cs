@@ -1263,7 +1263,7 @@ public class CoreDesktop : MonoBehaviour
             {
                 prioritizedSender.Add(new SendingQueueData()
                 {
-                    uid = el.uid, nAddress = 0, command = SendingQueueData.SendingCommand.SetAssayStatusBT
+                    uid = el.master_uid, nAddress = el.nAddress, command = SendingQueueData.SendingCommand.SetAssayStatusBT
                 });
             }
         }

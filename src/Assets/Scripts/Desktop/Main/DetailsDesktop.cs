@@ -108,6 +108,10 @@ public class DetailsDesktop : MonoBehaviour, IDetailsDesktop
         sample.Id = CoreDesktop.Self.GetManuf(test.deviceID ?? "");
         sample.Barcode = (test.cartridgeID ?? "").Replace("\0", string.Empty);
         sample.Threshold = test.treshhold;
+        sample.Status = test.status == CompletedTests.TestStatus.error ? SampleStatus.Error
+            : test.status == CompletedTests.TestStatus.in_progress ? SampleStatus.Progress
+            : test.status == CompletedTests.TestStatus.user_aborted ? SampleStatus.Cancelled : SampleStatus.Finished;
+        sample.User = MainDataStorage.self.progress.currentUser?.username;
         sample.Channels = new[] { TelvomexUtils.AnalizTypeToSampleParam(test.type1), TelvomexUtils.AnalizTypeToSampleParam(test.type2),
             TelvomexUtils.AnalizTypeToSampleParam(test.type3), TelvomexUtils.AnalizTypeToSampleParam(test.type4) };
 

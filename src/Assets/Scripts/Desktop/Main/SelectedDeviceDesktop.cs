@@ -89,7 +89,7 @@ public class SelectedDeviceDesktop : MonoBehaviour
         deviceName.text = CoreDesktop.Self.GetManuf(el.uid);
         statusLabel.text = el.txt.text;
         sampleLabel.text = test != null ? test.cartridgeID : "";
-        percentLabel.text = el.deviceStatus.uPercentComplete + "%";
+        percentLabel.text = (el.deviceStatus.uPercentComplete / 10.0f).ToString() + "%";
         batteryLabel.text = el.deviceStatus.uPercentBatteryCharge + "%";
 
         bool isError = isDisplayError || el.deviceStatus.status == DeviceStatus.Error;
