@@ -94,7 +94,7 @@ public class DesktopJobs
             var confirm = app.Show(App.Wizard + "/confirm");
             Assert.Contains("channel1 {UILabel} text=\"COVID-19\"", confirm);
             Assert.Contains("timer {UILabel} text=\"40\"", confirm);
-            app.Call(Core, "NewtestDesktop.ClickedNext");
+            app.Do("key Return");
             app.ShowUntil(app.Gadget(0, 0) + "/txt", "text=\"Ready\"");
             Assert.DoesNotContain("TMXA/0 started", app.Log);
             app.Call(Core + "/clusterStartStop", "ClusterStartStop.ClickedStartAll");
