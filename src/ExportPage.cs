@@ -36,7 +36,9 @@ public class ExportPage : MonoBehaviour
         string fileSaved = "";
         try
         {
-            byte[] bytes = RTImage(uiCam).EncodeToPNG();
+            Texture2D image = RTImage(uiCam);
+            byte[] bytes = image.EncodeToPNG();
+            Destroy(image);
             string fileName = "graphs_" + CoreDesktop.Self.GetCurrentUnixTime().ToString() + ".png";
             string fn = Path.Combine(Application.temporaryCachePath, fileName);
             File.WriteAllBytes(fn, bytes);
@@ -81,7 +83,9 @@ public class ExportPage : MonoBehaviour
 
     internal string PrepareImageTwo()
     {
-        byte[] bytes = RTImage(uiCam).EncodeToPNG();
+        Texture2D image = RTImage(uiCam);
+        byte[] bytes = image.EncodeToPNG();
+        Destroy(image);
         string fileName = "blank_" + CoreDesktop.Self.GetCurrentUnixTime().ToString() + ".png";
         string fn = Path.Combine(Application.temporaryCachePath, fileName);
         File.WriteAllBytes(fn, bytes);

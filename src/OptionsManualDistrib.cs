@@ -450,6 +450,12 @@ public class OptionsManualDistrib : MonoBehaviour
             {
                 clusters_unassigned[n].myParentSerial = "";
                 clusters_unassigned[n].DisableButton();
+                foreach (GadgetElement g in c.gadgets)
+                {
+                    g.uid = "";
+                    g.master_uid = "";
+                    g.nAddress = 0;
+                }
 
                 clusters_unassigned[n].grid.sorting = UIGrid.Sorting.Alphabetic;
                 clusters_unassigned[n].grid.Reposition();
@@ -534,7 +540,7 @@ public class OptionsManualDistrib : MonoBehaviour
                                 var gad = cs[m].GetComponent<GadgetElement>();
                                 var gad_f = cs_from[m].GetComponent<GadgetElement>();
 
-                                currentGadgets[gad_f.uid] = gad;
+                                if (gad_f.uid != "") currentGadgets[gad_f.uid] = gad;
 
                                 gad.uid = gad_f.uid;
                                 gad.master_uid = gad_f.master_uid;
@@ -584,6 +590,9 @@ public class OptionsManualDistrib : MonoBehaviour
                                 g.SetUnassigned();
                                 g.isAssigned = false;
                                 g.isOptionsGadget = true;
+                                g.uid = "";
+                                g.master_uid = "";
+                                g.nAddress = 0;
                             } 
 
 

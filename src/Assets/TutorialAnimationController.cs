@@ -72,6 +72,7 @@ public class TutorialAnimationController : MonoBehaviour
 		tex.Apply();
 
 		Graphics.Blit(tex, rTex);
+		Destroy(tex);
 		RenderTexture.active = null;
 	}
 
@@ -79,6 +80,7 @@ public class TutorialAnimationController : MonoBehaviour
 	{
 		var vPlayer = animElement.GetComponent<VideoPlayer>();
 		vPlayer.Play();
+		vPlayer.loopPointReached -= OnAnimationEnd;
 		vPlayer.loopPointReached += OnAnimationEnd;
 		Vector3 oldpos = animElement.transform.localPosition;
 		oldpos.z = -16;

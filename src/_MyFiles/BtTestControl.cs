@@ -107,6 +107,11 @@ public class BtTestControl : MonoBehaviour
     public void ClickedGetStatus()
     {
         DeviceObject foo = FoundDeviceListScript.selectedDevice;
+        if (foo == null)
+        {
+            Debug.Log("::: ERROR! CANT GET STATUS! THE DEVICE IS NULL");
+            return;
+        }
 
         byte[] dataBytes = new byte[20];
         dataBytes[0] = 0;       //byte 0   Mobile app ready?
@@ -124,6 +129,11 @@ public class BtTestControl : MonoBehaviour
 
     public void ClickedChangeSelectedDevice()
     {
+        if (FoundDeviceListScript.DeviceAddressList == null || FoundDeviceListScript.DeviceAddressList.Count == 0)
+        {
+            Debug.Log("No telvomex found! Scan more!");
+            return;
+        }
         curIndex++;
         Debug.Log("::Clicked ClickedChangeSelectedDevice. curIndex:" + curIndex);
         if (curIndex >= FoundDeviceListScript.DeviceAddressList.Count)

@@ -280,6 +280,8 @@ public class ClusterDesktop : MonoBehaviour
             else if (item.CurTest != null)
             {
                 upperPreset = item.CurTest.preset;
+                if (upperPreset != null)
+                    maxTreshholdY = upperPreset.threshold;
             }
         }
         GetComponent<MultiChartsDesktop>().tcontrol.SetTime(maxPoints);

@@ -140,6 +140,14 @@ public class DesktopJobs
             Assert.Equal((int)TelvoMex.SampleState.Positive, (int)test["States"][0]);
             Assert.Equal((int)TelvoMex.SampleState.Negative, (int)test["States"][3]);
             Assert.NotNull((string)test["ThresholdTimes"][0]);
+            // a flat test selected first with a device without a test: the chart scale still reaches its threshold
+            app.FinishedTest(1, 1, "S6b");
+            app.Call(Core + "/clusterSelectorTool", "ClusterSelectorTool.DeselectAll");
+            app.Call(app.Gadget(1, 1), "GadgetElement.Clicked");
+            app.Do("key LeftControl hold");
+            app.Call(app.Gadget(1, 0), "GadgetElement.Clicked");
+            app.Do("key LeftControl release");
+            Assert.Contains("text=\"120\"", app.Show(App.Menu + "/multiMax"));
         }
     }
 
@@ -234,6 +242,15 @@ public class DesktopJobs
             Assert.True(App.Active(app.Show(app.Gadget(1, 1)), "cartridgeSign"));
             Assert.Contains("text=\"Unassigned\"", app.Show(app.Gadget(0, 0) + "/txt"));
             app.ShowUntil(App.Menu + "/unassigDetected", "(?m)^unassigDetected$");
+            // a new number of clusters clears the layout once, not again when the options close
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Set(Options + "/numClusters", "UIInput.value", "2");
+            app.Call(Core, "OptionsDesktop.ClickedManualDictribution");
+            app.ShowUntil(App.Distribution + "/bottomGrid 1", @"\n  01 \{");
+            app.Call(Core, "OptionsManualDistrib.ClickedAuto");
+            app.Call(Core, "OptionsDesktop.HideManualDistribution");
+            app.Call(Core, "OptionsDesktop.ClickedCloseSaveData");
+            Assert.Equal(4, app.Layout().Length);
         }
     }
 
@@ -315,6 +332,11 @@ public class DesktopJobs
             app.Call(video, "VideoControlUiTexture.PauseVideo");
             Assert.Equal("False", app.Value(video, "VideoPlayer.get_isPlaying"));
             Assert.True(App.Active(app.Show(video), "playButton"));
+            // back to the code slide, a nasopharyngeal code: its swab slide follows, not the first code's slides
+            app.Call(Core, "NewtestDesktop.ClickedBack");
+            app.Set(App.Wizard + "/code/inputField", "UIInput.value", "1201010304020408");
+            app.Call(App.Wizard + "/code", "WizardInputCodeController.Clicked");
+            Assert.True(App.Active(app.Show(App.Wizard + " 1"), "swab"));
         }
     }
 
@@ -329,6 +351,11 @@ public class DesktopJobs
             app.Until(() => app.Log.Contains("48.85"), "the coordinates");
             app.Call("/Extras/ConfirmButtonScript", "ConfirmButtonScript.ClickedButton");
             Assert.True(App.Active(app.Show("/Extras/ConfirmButtonScript"), "finalButton"));
+            var mark = "/Extras/PermissionMarkController";
+            app.Call(mark, "GameObject.SetActive", "false");
+            app.Call(mark, "GameObject.SetActive", "true");
+            app.Set(mark + "/togglik", "UIToggle.value", "true");
+            Assert.False(App.Active(app.Show(mark), "masker"));
         }
     }
 

@@ -170,6 +170,12 @@ public class MobileJobs
             app.Until(() => app.Log.Contains("data sent!") && app.Log.Contains("Received callback from char!  bytes.length"), "a status reply");
             app.Call(bt, "BtTestControl.ClickedDisconnect");
             app.Until(() => app.Log.Contains("Disconnected"), "the disconnection");
+            app.Call(bt, "BtTestControl.ClickedGetStatus");
+            File.WriteAllText(Path.Combine(app.Dir, "devices.txt"), "");
+            app.Wait(1);
+            app.Call(bt, "BtTestControl.ClickedScan");
+            app.Wait(0.5);
+            app.Call(bt, "BtTestControl.ClickedChangeSelectedDevice");
         }
     }
 }

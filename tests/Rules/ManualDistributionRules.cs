@@ -31,6 +31,12 @@ public class ManualDistributionRules
             app.Call(Core, "OptionsManualDistrib.ClickClear");
             Assert.Empty(app.Layout());
             app.ShowUntil(Tab + "/bottomGrid 1", @"\n  01 \{");
+            // a removed column's cluster comes back below into a column auto emptied, and keeps its positions
+            app.Call(Core, "OptionsManualDistrib.ClickedAuto");
+            app.Call(Tab + "/topGrid/B", "ClusterColumn.ClickRemoveColumn");
+            app.ShowUntil(Tab + "/bottomGrid 1", @"\n  00 \{");
+            app.Call(Core, "OptionsManualDistrib.ClickedAuto");
+            Assert.Equal(Both, app.Layout());
         }
     }
 

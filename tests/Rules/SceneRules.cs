@@ -56,6 +56,7 @@ public class SceneRules : IClassFixture<LoggedIn>
     [InlineData("12000103040204079999", true)]   // longer: the first 16 digits count
     [InlineData("120001030402040", false)]       // neither 4 nor 16 digits
     [InlineData("12A0010304020407", false)]      // not a digit
+    [InlineData("1200100304020407", false)]      // check digit right, channel pair 10 not a channel
     public void CodeParser(string code, bool accepted)
     {
         scene.NewTest();
@@ -77,6 +78,7 @@ public class SceneRules : IClassFixture<LoggedIn>
     [InlineData("numClusters", "3", "numClusters", 3)]
     [InlineData("treshhold", "0", "treshhold", 1)]
     [InlineData("ng_multiplier", "-2", "ng_multiplier", 1)]
+    [InlineData("ng_multiplier", "", "ng_multiplier", 1)]          // left empty: the saved value stays
     public void OptionsClamps(string input, string value, string saved, int expected)
     {
         app.Call(Core, "CoreDesktop.ShowOptions");

@@ -14,7 +14,12 @@ public class PermissionMarkController : MonoBehaviour
         togglik.value = false;
         masker.SetActive(true);
 
-        togglik.onChange.Add(new EventDelegate(ClickedTogglik));
+        ev = new EventDelegate(ClickedTogglik);
+    }
+
+    public void OnEnable()
+    {
+        togglik.onChange.Add(ev);
     }
 
     public void ClickedTogglik()
@@ -26,7 +31,7 @@ public class PermissionMarkController : MonoBehaviour
     {
         try
         {
-            togglik.onChange.RemoveAt(0);
+            togglik.onChange.Remove(ev);
         }
         catch
         {

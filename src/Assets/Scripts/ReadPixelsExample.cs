@@ -9,7 +9,9 @@ public class ReadPixelsExample : MonoBehaviour
     {
         if (Input.GetKeyDown(KeyCode.Space))
         {
-            var bytes = RTImage(uiCam).EncodeToPNG();
+            var image = RTImage(uiCam);
+            var bytes = image.EncodeToPNG();
+            Destroy(image);
             File.WriteAllBytes(Path.Combine(Application.temporaryCachePath, "result.png"), bytes);
         }
     }

@@ -55,6 +55,10 @@ public class WizardCodeParser
 
                 preset.zabType = int.Parse(sCode.Substring(3, 1));
 
+                if (new[] { 4, 6, 8, 10 }.Any(i => !codeToAnaliz.ContainsKey(sCode.Substring(i, 2))))
+                {
+                    return false;
+                }
                 preset.channel4 = codeToAnaliz[sCode.Substring(4, 2)];
                 preset.channel3 = codeToAnaliz[sCode.Substring(6, 2)];
                 preset.channel2 = codeToAnaliz[sCode.Substring(8, 2)];

@@ -8,6 +8,8 @@ public class VideoControlUiTexture : MonoBehaviour
 
     public GameObject playButton, pauseButton;
 
+    private VideoPlayer.EventHandler onPrepared;
+
     public void PauseVideo() // кнопка остановить воспроизведение.
     {
         GetComponent<VideoPlayer>().Pause();
@@ -32,7 +34,8 @@ public class VideoControlUiTexture : MonoBehaviour
         VideoPlayer vp = this.GetComponent<VideoPlayer>();
         vp.url = _url;
         vp.isLooping = true;
-        vp.prepareCompleted += (source) => {
+        vp.prepareCompleted -= onPrepared;
+        vp.prepareCompleted += onPrepared = (source) => {
             RenderTexture rt = new RenderTexture(source.texture.width, source.texture.height, 16);
 
             vp.targetTexture = rt;

@@ -33,6 +33,7 @@ public class WhatNextDesktop : MonoBehaviour
         }
         if (indx == -1)
         {
+            CoreDesktop.Self.GetComponent<SelectedDeviceDesktop>().isWhatsNext = false;
             myPanel.SetActive(false);
         }
     }

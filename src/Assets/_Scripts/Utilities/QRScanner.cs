@@ -98,6 +98,7 @@ public class QRScanner : MonoBehaviour
                     }
                     yield return null;
                 }
+                Destroy(snap);
             }
             else
             {

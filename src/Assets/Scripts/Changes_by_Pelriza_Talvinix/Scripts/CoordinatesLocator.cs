@@ -49,6 +49,8 @@ public class CoordinatesLocator : MonoBehaviour
         if (maxWait < 1)
         {
             Debug.Log("Location... Timed out");
+            Input.location.Stop();
+            startedLocation = false;
             yield break;
         }
 
@@ -56,6 +58,8 @@ public class CoordinatesLocator : MonoBehaviour
         if (Input.location.status == LocationServiceStatus.Failed)
         {
             Debug.Log("Location... Unable to determine device location");
+            Input.location.Stop();
+            startedLocation = false;
             yield break;
         }
         // Если мы получили координаты

@@ -73,6 +73,10 @@ public class MultiChartsDesktop : MonoBehaviour
 		yellowText.text = Localization.Get("channel 2");
 		blueText.text = Localization.Get("channel 3");
 		greenText.text = Localization.Get("channel 4");
+		if (!redLeg.activeSelf) legStatus["red"] = true;
+		if (!greenLeg.activeSelf) legStatus["green"] = true;
+		if (!blueLeg.activeSelf) legStatus["blue"] = true;
+		if (!yellowLeg.activeSelf) legStatus["yellow"] = true;
 		redLeg.SetActive(true);
 		greenLeg.SetActive(true);
 		blueLeg.SetActive(true);

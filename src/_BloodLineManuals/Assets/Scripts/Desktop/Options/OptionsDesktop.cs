@@ -683,9 +683,9 @@ public class OptionsDesktop : MonoBehaviour
             }
         }
 
-        MainDataStorage.self.basicParamsData.treshhold = int.Parse(treshhold.value);
-        MainDataStorage.self.basicParamsData.ampTime = int.Parse(ampTime.value);
-        MainDataStorage.self.basicParamsData.ng_multiplier = int.Parse(ng_multiplier.value);
+        if (int.TryParse(treshhold.value, out int treshholdValue)) MainDataStorage.self.basicParamsData.treshhold = treshholdValue;
+        if (int.TryParse(ampTime.value, out int ampTimeValue)) MainDataStorage.self.basicParamsData.ampTime = ampTimeValue;
+        if (int.TryParse(ng_multiplier.value, out int ng_multiplierValue)) MainDataStorage.self.basicParamsData.ng_multiplier = ng_multiplierValue;
 
         HandleNumberClusters();
 
@@ -720,7 +720,7 @@ public class OptionsDesktop : MonoBehaviour
 
     private void HandleNumberClusters()
     {
-        MainDataStorage.self.basicParamsData.numClusters = int.Parse(numClusters.value);
+        if (int.TryParse(numClusters.value, out int numClustersValue)) MainDataStorage.self.basicParamsData.numClusters = numClustersValue;
 
         if (MainDataStorage.self.basicParamsData.numClusters <= 0)
         {
@@ -737,6 +737,7 @@ public class OptionsDesktop : MonoBehaviour
             {
                 GetComponent<OptionsManualDistrib>().ClickClear();
             }
+            prevNumClusters = MainDataStorage.self.basicParamsData.numClusters;
         }
     }
 }

@@ -305,21 +305,18 @@ public class NewtestDesktop : MonoBehaviour
         
         if (!MainDataStorage.self.basicParamsData.isManual)
         {
-            if (!MainDataStorage.self.basicParamsData.isTutorialEnabled)
+            if (slides[curFrameIndex].IsSwabUtm)
             {
-                if (slides[curFrameIndex].IsSwabUtm)
+                slides = new List<WizardElement>();
+                foreach (var c in slidesBeforeUtmVtm)
                 {
-                    slides = new List<WizardElement>();
-                    foreach (var c in slidesBeforeUtmVtm)
-                    {
-                        slides.Add(c);
-                    }
+                    slides.Add(c);
                 }
+            }
 
-                if (slides[curFrameIndex].IsCodeParser)
-                {
-                    AddInitVersionOfSlides();
-                }
+            if (slides[curFrameIndex].IsCodeParser)
+            {
+                AddInitVersionOfSlides();
             }
         }
         
@@ -705,7 +702,7 @@ public class NewtestDesktop : MonoBehaviour
             }
             else
             {
-                ClickedSwab(true);
+                ClickedUtmVtm();
             }
 
             
