@@ -29,7 +29,7 @@ public class CoreMobile : MonoBehaviour, ICoreMobile
     ushort pid = 0xB151;
     int repeatCounter = 8;
     float repeatTime = 0.04f;
-    private byte[] _abWrite = new byte[65];
+    private byte[] _abWrite = new byte[65535];
     private byte[] _abRead = new byte[65535];
     private int _cntWrite, _cntRead;
     private int iReaded;
@@ -444,14 +444,14 @@ public class CoreMobile : MonoBehaviour, ICoreMobile
             UnityEngine.Debug.Log($"++++++++++IN COROUTINE ADDRESS = {adr.nAddress}");
             abDataWrite[i++] = adr.nAddress;
 
-            byte[] thatBuffer = new byte[(64+1)];
-            Array.Copy(abDataWrite, 1, thatBuffer, 0, 64);
+            byte[] thatBuffer = new byte[_iPacketHeaderSize + iDataSize];
+            Array.Copy(abDataWrite, 1, thatBuffer, 0, thatBuffer.Length);
 
             isError = false;
             isTransacting = true;
 
 
-            BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, serviceUUID, writeUUID, thatBuffer, 20, true, (characteristic) =>
+            BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, serviceUUID, writeUUID, thatBuffer, thatBuffer.Length, true, (characteristic) =>
             {
                 wrote = true;
                 Debug.Log("Data sent!");
@@ -622,7 +622,7 @@ public class CoreMobile : MonoBehaviour, ICoreMobile
                 _di.nFirmwareRevisionFlag = (byte)_abRead[25];
 
                 StringBuilder mystr = new StringBuilder();
-                mystr.Length = 9;
+                mystr.Length = 8;
                 mystr[0] = (char)_abRead[26];
                 mystr[1] = (char)_abRead[27];
                 mystr[2] = (char)_abRead[28];

@@ -51,11 +51,11 @@ namespace TelvoMex
 
         public int Open(UInt16 vid, UInt16 pid, string serial = "")
         {
-            byte[] bytes = Encoding.Unicode.GetBytes(serial);
+            byte[] bytes = Encoding.Unicode.GetBytes(serial + "\0");
             IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(bytes.Length);
             System.Runtime.InteropServices.Marshal.Copy(bytes, 0, ptr, bytes.Length);
 
-            _handle = HidApi.NativeMethods.hid_open(vid, pid, ptr);
+            _handle = HidApi.NativeMethods.hid_open(vid, pid, serial == "" ? IntPtr.Zero : ptr);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
             return _handle == IntPtr.Zero ? 1 : 0;
         }

@@ -61,12 +61,19 @@ namespace TelvoMex
                         StringBuilder sb = new StringBuilder();
                         sb.Length = 1024/2-2;
                         code = LibUsb.NativeMethods.libusb_get_string_descriptor_ascii(_handles[_cntDevices], 3, sb, sb.Length);
+                        if (code < 0)
+                        {
+                            LibUsb.NativeMethods.libusb_release_interface(_handles[_cntDevices], 0);
+                            LibUsb.NativeMethods.libusb_close(_handles[_cntDevices]);
+                            continue;
+                        }
                         _serials[_cntDevices] = sb.ToString().Substring(sb.Length - code, code);
                         ++_cntDevices;
                     }
                 }
             }
 
+            Array.Resize(ref _serials, _cntDevices);
             serials = _serials;
             LibUsb.NativeMethods.libusb_free_device_list(pDev, 0);
             return _cntDevices;

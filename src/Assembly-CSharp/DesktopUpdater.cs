@@ -228,6 +228,7 @@ public class DesktopUpdater : UnityEngine.MonoBehaviour, IDesktopUpdater {
             else
                 UnityEngine.Debug.Log("::::ENUMERATOR DEFAULT ERROR");
             cd.IsClusterChanged = true;
+            cd.cluster.Add(new TelvoMex.SDevice[0]); // an empty entry keeps cd.cluster in step with cd.serials
         }
     }
 

@@ -24,6 +24,9 @@ public class NvmCollector : INvmCollector
         if (gadgetNvmData.ContainsKey(key))
             gadgetNvmData[key] = sinfo;
         else gadgetNvmData.Add(key, sinfo);
+        if (gadgetNvmResult.ContainsKey(key))
+            gadgetNvmResult[key] = r;
+        else gadgetNvmResult.Add(key, r);
     }
     public TelvoMex.SNvmInfo GetNvm(string uid)
     {

@@ -168,7 +168,7 @@ static int parse(const char *path, Cluster *parsed)
         {
             cl = &parsed[n++];
             memset(cl, 0, sizeof *cl);
-            ok = sscanf(line, "%*s %31s", cl->serial) == 1;
+            sscanf(line, "%*s %31s", cl->serial); // no serial: a device without a serial number string
         }
         else if (!strcmp(word, "device") && cl && cl->n < MAX_DEVICES)
         {
@@ -981,7 +981,7 @@ int libusb_release_interface(libusb_device_handle *dev_handle, int interface_num
 int libusb_get_string_descriptor_ascii(libusb_device_handle *dev_handle, uint8_t desc_index, unsigned char *data, int length)
 {
     enum { PAD = 16 };
-    const char *s = desc_index == 1 ? "BriraVel" : desc_index == 2 ? "TelvoMex cluster" : desc_index == 3 && dev_handle ? dev_handle->cl->serial : NULL;
+    const char *s = desc_index == 1 ? "BriraVel" : desc_index == 2 ? "TelvoMex cluster" : desc_index == 3 && dev_handle && dev_handle->cl->serial[0] ? dev_handle->cl->serial : NULL;
     int n, pad;
     if (!s || !data || length < 1)
         return LIBUSB_ERROR_INVALID_PARAM;

@@ -44,6 +44,12 @@ public class DesktopJobs
             File.WriteAllText(Path.Combine(app.Dir, "devices.txt"), App.Devices.Substring(0, App.Devices.IndexOf("cluster TMXB")));
             app.ShowUntil(app.Gadget(1, 0) + "/txt", "text=\"Offline\"");
             app.ShowUntil(App.Menu + "/connectionLabel", "Connected: 1");
+            // A cluster without a serial number is listed first and cannot be enumerated: TMXA stays under its own serial.
+            var noSerial = "cluster\ndevice 0 00A1B2C3D4E50009 MX000109 305 310 64 ready\n";
+            File.WriteAllText(Path.Combine(app.Dir, "devices.txt"), noSerial + App.Devices.Substring(0, App.Devices.IndexOf("cluster TMXB")));
+            app.ShowUntil(App.Menu + "/connectionLabel", "Connected: 2");
+            app.Wait(1);
+            Assert.True(App.Active(app.Show(app.Gadget(0, 1)), "cartridgeSign"));
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using TelvoMex;
 using Xunit;
 
@@ -67,6 +68,17 @@ public class ProtocolTests
         Assert.Equal("MXU00002", info.szMfgSerial.TrimEnd('\0'));
         Assert.Equal(0x00C0FFEE00000002UL, info.nSerial);
         Assert.Equal(120u, info.nRevision);
+        // A cluster without a serial number string is left out of the list, not the listing aborted.
+        Device.Describe(Device.Text + "cluster\ndevice 0 00C0FFEE00000009 MXU00009 305 310 64 ready\n");
+        try
+        {
+            Assert.Equal(2, lp.GetClusters(out serials));
+            Assert.Equal(new[] { "UNIT1", "UNIT2" }, serials);
+        }
+        finally
+        {
+            Device.Describe(Device.Text);
+        }
     }
 
     [Fact]
@@ -118,5 +130,59 @@ public class ProtocolTests
         Assert.Equal(40, raw1);
         Assert.Equal(Result.OK, lp.Confirm(adr, ConfirmType.GetReason, out var reason));
         Assert.NotEqual(Result.OK, lp.Confirm(adr, (ConfirmType)7, out _));
+
+        var block = Enumerable.Range(1, 80).Select(i => (byte)i).ToArray();
+        Assert.Equal(Result.OK, lp.WriteNvm(adr, NvmType.NVM_INFO, 0, block.Length, block, out var written));
+        Assert.Equal(80, written);
+        Assert.Equal(Result.OK, lp.GetNvmInfo(adr, NvmType.NVM_INFO, 0, 80, out var read, out _));
+        Assert.Equal(block, read);
+    }
+
+    // An empty serial opens the first cluster, as TransacterLibusb does.
+    [Fact]
+    public void EmptySerialOpensTheFirstCluster()
+    {
+        var lp = Device.Open();
+        Assert.Equal(Result.OK, lp.GetDeviceInfo(Device.At("", 0), out var info));
+        Assert.Equal(0x00C0FFEE00000001UL, info.nSerial);
+    }
+
+    // The desktop's TelvoMexMultiThread: cached points from an offset, WriteAssay's count, the NVM read result kept.
+    [Fact]
+    public void MultiThreadAnswersFromItsDeviceThreads()
+    {
+        Device.Open();
+        Rules.BareCore();
+        var field = typeof(CoreDesktop).GetField("lpMultiThread", BindingFlags.NonPublic | BindingFlags.Instance);
+        var mt = new TelvoMexMultiThread();
+        field.SetValue(CoreDesktop.Self, mt);
+        try
+        {
+            string[] serials = null;
+            Device.Until(() => mt.GetClusters(out serials) == 2);
+            var adr = Device.At(serials[0], 0);
+            Device.Until(() => mt.GetDeviceStatus(adr, out _) == Result.OK);
+            mt.Start(adr, 600, 6500);
+            ushort[,] all = null;
+            Device.Until(() => mt.GetDeviceStatus(adr, out var s) == Result.OK && s.status == DeviceStatus.Finished
+                && mt.GetPoints(adr, 0, 0, 65535, out all, out var n) == GP_Result.Success && n == 20);
+            Assert.Equal(GP_Result.Success, mt.GetPoints(adr, 0, 5, 10, out var part, out var cnt));
+            Assert.Equal(10, cnt);
+            Assert.Equal(all[5, 0], part[0, 0]);
+            Assert.Equal(all[14, 3], part[9, 3]);
+
+            Assert.Equal(WA_Result.OK, mt.WriteAssay(adr, 32, 4, new byte[] { 80, 79, 83, 0 }, out var written));
+            Assert.Equal(4, written);
+
+            var nvm = new NvmCollector();
+            nvm.Init();
+            nvm.CollectData("A", serials[0], 0);
+            Assert.Equal(Result.Success, nvm.GetNvmResult("A"));
+        }
+        finally
+        {
+            mt.Clear();
+            field.SetValue(CoreDesktop.Self, null);
+        }
     }
 }

@@ -40,6 +40,7 @@ public class ThreadDesktopUpdater : MonoBehaviour, IDesktopUpdater
     {
         //siganl the thread to stop its loop
         cancelFlag = true;
+        deviceThread.Join();
 
         if (cd.LpMultiThread != null)
         {
@@ -403,6 +404,7 @@ public class ThreadDesktopUpdater : MonoBehaviour, IDesktopUpdater
             }
 
             cd.IsClusterChanged = true;
+            cd.cluster.Add(new SDevice[0]); // an empty entry keeps cd.cluster in step with cd.serials
 
         }
     }

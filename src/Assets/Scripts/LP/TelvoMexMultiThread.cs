@@ -92,11 +92,14 @@ namespace TelvoMex
 
         public override void Clear()
         {
-            using (var e = _devices.GetEnumerator())
-                while (e.MoveNext())
-                    e.Current.Value.Clear();
+            lock (_lockData)
+            {
+                using (var e = _devices.GetEnumerator())
+                    while (e.MoveNext())
+                        e.Current.Value.Clear();
 
-            _devices.Clear();
+                _devices.Clear();
+            }
 
             _eDestroy.Set();
             _thread.Abort();
@@ -151,9 +154,12 @@ namespace TelvoMex
             set
             {
                 _defaultStatusMode = value;
-                using (var e = _devices.GetEnumerator())
-                    while (e.MoveNext())
-                        e.Current.Value.DefaultStatusMode = value;
+                lock (_lockData)
+                {
+                    using (var e = _devices.GetEnumerator())
+                        while (e.MoveNext())
+                            e.Current.Value.DefaultStatusMode = value;
+                }
             }
         }
 
@@ -271,8 +277,8 @@ namespace TelvoMex
             int rows = cached.GetLength(0);
             int columns = cached.GetLength(1);
 
-            cntPoints = cnt - from;
-            if (cntPoints > rows)
+            cntPoints = cnt;
+            if (cntPoints > rows - from)
                 cntPoints = rows - from;
 
             points = new ushort[cntPoints, columns];
@@ -313,10 +319,10 @@ namespace TelvoMex
         {
             int cntW = 0;
             var dev = _devices[adr.sSerial];
-            dev.Action(() => dev.WriteAssay(adr, from, cnt, bytes, out cntW));
+            WA_Result result = base.WriteAssay(adr, from, cnt, bytes, out cntW);
 
             cntWritted = cntW;
-            return WA_Result.Success;
+            return result;
         }
 
         public override WA_Result WriteAssay(SAddress adr, SAssayInfo ai)
@@ -504,12 +510,12 @@ namespace TelvoMex
                         _dateTimeOffset = now;
 
                         if (Devices.Length == 0)
-                            Init();
+                            lock (_lockData) Init();
 
                         while (!Update())
                         {
                             Thread.Sleep(1000);
-                            Init();
+                            lock (_lockData) Init();
                         }
 
                         foreach (var telvoMex in _telvoMexs)

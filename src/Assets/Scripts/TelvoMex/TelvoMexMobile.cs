@@ -37,7 +37,7 @@ namespace TelvoMex
 
 		public virtual void Clear() { }
 
-		private byte[] _abWrite = new byte[65];
+		private byte[] _abWrite = new byte[65535];
 		private byte[] _abRead = new byte[65535];
 		private int _cntWrite = 0;
 		private int _cntRead = 0;
@@ -187,6 +187,7 @@ namespace TelvoMex
 			{
 				if (_transacter.Read(out arrayRead, nTimeout) != 0)
 				{
+					_transacter.Close();
 					return 1;
 				}
 
@@ -238,7 +239,7 @@ namespace TelvoMex
 				di.nFirmwareRevisionFlag = _abRead[25];
 
 				var builder = new StringBuilder();
-				builder.Length = (8 + 1);
+				builder.Length = 8;
 				builder[0] = (char)_abRead[26];
 				builder[1] = (char)_abRead[27];
 				builder[2] = (char)_abRead[28];

@@ -87,6 +87,7 @@ public class CoreDesktop : MonoBehaviour
     private bool isPendingReady;
     private bool isPendingResetErrors;
     private bool isPendingStop;
+    private byte pendingStopAddress;
     private bool isEnumerating;
     internal string[] serials = new string[0];
     internal List<SDevice[]> cluster = new List<SDevice[]>();
@@ -443,6 +444,7 @@ public class CoreDesktop : MonoBehaviour
     {
         Debug.Log("---Stop test clicked");
         isPendingStop = true;
+        pendingStopAddress = nAddress;
         CancelInvoke("CheckStop");
         Invoke("CheckStop", timeToCheck);
         queueList.Add(new SendingQueueData(){uid = "",nAddress =nAddress, command = SendingQueueData.SendingCommand.StopBT});
@@ -453,7 +455,7 @@ public class CoreDesktop : MonoBehaviour
     {
         if (isPendingStop)
         {
-            StopTestBT(0);
+            StopTestBT(pendingStopAddress);
         }
     }
 
@@ -1113,6 +1115,10 @@ public class CoreDesktop : MonoBehaviour
             return;
         }
 
+        if (el == null)
+        {
+            return;
+        }
         prioritizedSender.Add(new SendingQueueData()
         {
             uid = el.master_uid,
@@ -1137,6 +1143,10 @@ public class CoreDesktop : MonoBehaviour
         }
 
         GadgetElement el = ClusterSelectorTool.self.GetCurrentSingleSelected();
+        if (el == null)
+        {
+            return;
+        }
             
         Debug.Log("LpMultiThread.SetAssayStatus(new SAddress { sSerial = el.master_uid, nAddress = el.nAddress }, AssayStatus.Ready);");
         LpMultiThread.SetAssayStatus(new SAddress { sSerial = el.master_uid, nAddress = el.nAddress }, AssayStatus.Ready);
@@ -1215,6 +1225,10 @@ public class CoreDesktop : MonoBehaviour
             queueList.Add(new SendingQueueData(){uid = "",nAddress = nAddress , command = SendingQueueData.SendingCommand.SetAssayStatusBT});
             isPendingReady = true;
             QueueManager.CheckQueue();
+            return;
+        }
+        if (el == null)
+        {
             return;
         }
         prioritizedSender.Add(new SendingQueueData()
@@ -1491,7 +1505,7 @@ public class CoreDesktop : MonoBehaviour
   
     public void CloseApp()
     {
-        lpMultiThread.Clear();
+        lpMultiThread?.Clear();
         AppQuit();
     }
 
