@@ -444,14 +444,14 @@ public class CoreMobile : MonoBehaviour, ICoreMobile
             UnityEngine.Debug.Log($"++++++++++IN COROUTINE ADDRESS = {adr.nAddress}");
             abDataWrite[i++] = adr.nAddress;
 
-            byte[] thatBuffer = new byte[_iPacketHeaderSize + iDataSize];
-            Array.Copy(abDataWrite, 1, thatBuffer, 0, thatBuffer.Length);
+            byte[] thatBuffer = new byte[PACKET_SIZE];
+            Array.Copy(abDataWrite, 1, thatBuffer, 0, PACKET_SIZE);
 
             isError = false;
             isTransacting = true;
 
 
-            BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, serviceUUID, writeUUID, thatBuffer, thatBuffer.Length, true, (characteristic) =>
+            BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, serviceUUID, writeUUID, thatBuffer, Math.Max(20, _iPacketHeaderSize + iDataSize), true, (characteristic) =>
             {
                 wrote = true;
                 Debug.Log("Data sent!");
