@@ -120,14 +120,14 @@ namespace TelvoMex
         {            
             System.Text.Encoding enc = GetEncoding(filePath);
             CoreDesktop.Self.DebugPublish("::::" + enc.ToString(), false);
-            string[] records = sio.ReadAllText(filePath, enc).Split('\n');
+            string[] records = sio.ReadAllText(filePath, enc).TrimEnd('\n').Split('\n');
             { 
                 var sample = new Sample();
                 int index = 1;
                 sample.DateTimeStart = DateTime.ParseExact(records[index], "DATE: MM/dd/yy  HH:mm:ss\r", CultureInfo.InvariantCulture);
                 ++index;
                 {
-                    string s = "Device ID:";
+                    string s = "Device ID:  ";
                     sample.Id = records[index].Substring(s.Length, records[index].Length - s.Length - 1);
                 }
                 ++index;
@@ -149,7 +149,8 @@ namespace TelvoMex
                     int iTimeStart = channelInfo[2].IndexOf("Cq:");
                     int iTimeEnd = channelInfo[2].IndexOf("min");
                     if (iTimeEnd != -1)
-                        sample.ThresholdTimes[i] = (new DateTimeOffset()).AddMinutes(Convert.ToDouble(channelInfo[2].Substring(iTimeStart+3, iTimeEnd- iTimeStart-3)));
+                        sample.ThresholdTimes[i] = (new DateTimeOffset()).AddMinutes(Convert.ToDouble(channelInfo[2].Substring(iTimeStart+3, iTimeEnd- iTimeStart-3), CultureInfo.InvariantCulture));
+                    sample.States[i] = ToSampleState(channelInfo[3].Trim(), sample.Channels[i] == ChannelType.IPC);
                 }
                 {
                     var state = records[index];
@@ -169,7 +170,7 @@ namespace TelvoMex
                 var pointRecords = records.Length - index;
                 string[] pointValues = new string[pointRecords];
                 Array.Copy(records, index, pointValues, 0, pointRecords);
-                sample.Points = new Point[pointRecords-1, 4];
+                sample.Points = new Point[pointRecords, 4];
                 for (int i = 0; i < pointValues.Length; i++)
                 {
                     var values = pointValues[i].Split('\t');
@@ -228,10 +229,10 @@ namespace TelvoMex
                         s += "None";
 
                     s += "\t";
-                    if (sample.ThresholdTimes[i].HasValue && sample.Channels[i] != ChannelType.none && sample.ThresholdTimes[i].Value.Minute != 0)
-                        s += "\t   Cq: " + sample.ThresholdTimes[i].Value.Minute.ToString() + " min.\t" + ToString(sample.States[i]) + "\r\n";
+                    if (sample.ThresholdTimes[i].HasValue && sample.Channels[i] != ChannelType.none && sample.ThresholdTimes[i].Value.Ticks != 0)
+                        s += "\t   Cq: " + (sample.ThresholdTimes[i].Value - new DateTimeOffset()).TotalMinutes.ToString("0.##", CultureInfo.InvariantCulture) + " min.\t" + ToString(sample.States[i]) + "\r\n";
                     else
-                        s+= "\t   Cq: N\\A.\tNEGATIVE\r\n";
+                        s+= "\t   Cq: N\\A.\t" + ToString(sample.States[i]) + "\r\n";
                 }
                 if (sample.Status.HasValue)
                 {
