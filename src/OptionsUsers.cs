@@ -55,7 +55,8 @@ public class OptionsUsers : MonoBehaviour
                 if (user.username == login.value)
                 {
                     user.isAdmin = isAdminToggle.value;
-                    user.userpassword = TelvomexUtils.GetMd5Hash(password.value);
+                    if (password.value != "")
+                        user.userpassword = TelvomexUtils.GetMd5Hash(password.value);
 
                     MainDataStorage.self.progress.users[n] = user;
                     password.value = "";

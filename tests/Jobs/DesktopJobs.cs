@@ -210,6 +210,25 @@ public class DesktopJobs
             Assert.Contains("\"username\": \"nurse\"", app.Read("gp.dat").Substring(app.Read("gp.dat").IndexOf("currentUser")));
             app.Call(Core, "CoreDesktop.ShowOptions");
             Assert.False(App.Active(app.Show(Options + "/usersButton"), "usersButton"));
+
+            // Admin makes nurse an admin, the password field left empty: her password stays.
+            void LogIn(string user, string password)
+            {
+                app.Call(Core, "CoreDesktop.BackToLogin");
+                app.Set(Core + "/loginScreen/login", "UIInput.value", user);
+                app.Set(Core + "/loginScreen/password", "UIInput.value", password);
+                app.Call(Core, "UsersManagementDesktop.ClickedLogin");
+            }
+            LogIn("Admin", "");
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            app.Call(Core, "OptionsDesktop.ShowUsers");
+            app.Call(Users + "/grid/1", "UserPlaskController.ClickedModify");
+            app.Set(Users + "/isAdminToggle", "UIToggle.value", "true");
+            app.Call(Core, "OptionsUsers.ClickedApply");
+            LogIn("nurse", "s3cret");
+            Assert.False(App.Active(app.Show(Core + "/loginScreen"), "loginScreen"));
+            app.Call(Core, "CoreDesktop.ShowOptions");
+            Assert.True(App.Active(app.Show(Options + "/usersButton"), "usersButton"));
         }
     }
 
