@@ -63,7 +63,7 @@ namespace TelvoMex
             Instances.Clear();
 
             string ext = Path.GetExtension(FilePath);
-            var serializer = _serializers[ext];
+            _serializers.TryGetValue(ext, out var serializer);
             if (serializer == null)
                 return false;
 
@@ -73,7 +73,7 @@ namespace TelvoMex
         public bool Serialize()
         {
             string ext = Path.GetExtension(FilePath);
-            var serializer = _serializers[ext];
+            _serializers.TryGetValue(ext, out var serializer);
             if (serializer == null)
                 return false;
 

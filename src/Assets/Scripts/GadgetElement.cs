@@ -1244,7 +1244,8 @@ public class GadgetElement : MonoBehaviour {
     {
         Debug.Log(ErrorLogger.GetTimestamp() + " ::end Completed test or got error. Managing to save data");
         isFinished = true;
-        bool _isError = this._isError;
+        bool _isError = this._isError || deviceStatus.status == DeviceStatus.Error;
+        this._isError = false;
 
 
         if (curTest == null)

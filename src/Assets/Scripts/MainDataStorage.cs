@@ -72,6 +72,10 @@ public class MainDataStorage : MonoBehaviour
         catch (Exception e)
         {
             Debug.Log("MainDataStorage: cannot read " + path + ", using defaults: " + e.Message);
+            if (e is JsonException)
+            {
+                File.Copy(path, path + ".bad", true); // kept: the next save writes the defaults over it
+            }
         }
         return new T();
     }

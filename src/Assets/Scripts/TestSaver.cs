@@ -87,6 +87,7 @@ public class PdfTest : MonoBehaviour
             doc.Close();
             writer.Close();
         }
+        Destroy(screenImage);
 
 
         Debug.Log(samplePath);
@@ -136,7 +137,7 @@ public class TestSaver
         var json = new JSONTestSample();
         json.user = MyTest.sample.User;
         json.dateTimeStart = TelvomexUtils.UnixTimestampToDateTime(MyTest.timeDateUnix).ToString();
-        json.status = "Finished";
+        json.status = MyTest.sample.Status.ToString();
         json.deviceId = LinkShareController.telvomex_word + "^" + CoreDesktop.Self.GetManuf(MyTest.deviceID);
         json.testId = MyTest.cartridgeID.Replace("\0", string.Empty);
         json.threshold = MyTest.treshhold;
@@ -173,7 +174,7 @@ public class TestSaver
 
         try
         {
-            json.channel1_ct = MyTest.sample.ThresholdTimes[0].Value.Minute;
+            json.channel1_ct = (int)(MyTest.sample.ThresholdTimes[0].Value - new DateTimeOffset()).TotalMinutes;
         }
         catch
         {
@@ -182,17 +183,7 @@ public class TestSaver
 
         try
         {
-            json.channel2_ct = MyTest.sample.ThresholdTimes[1].Value.Minute;
-        }
-        catch
-        {
-
-        }
-
-
-        try
-        {
-            json.channel3_ct = MyTest.sample.ThresholdTimes[2].Value.Minute;
+            json.channel2_ct = (int)(MyTest.sample.ThresholdTimes[1].Value - new DateTimeOffset()).TotalMinutes;
         }
         catch
         {
@@ -202,7 +193,17 @@ public class TestSaver
 
         try
         {
-            json.channel4_ct = MyTest.sample.ThresholdTimes[3].Value.Minute;
+            json.channel3_ct = (int)(MyTest.sample.ThresholdTimes[2].Value - new DateTimeOffset()).TotalMinutes;
+        }
+        catch
+        {
+
+        }
+
+
+        try
+        {
+            json.channel4_ct = (int)(MyTest.sample.ThresholdTimes[3].Value - new DateTimeOffset()).TotalMinutes;
         }
         catch
         {
@@ -233,7 +234,7 @@ public class TestSaver
 
     public void SaveTest(bool needLisSave = false, TweenAlpha savedToPathLabel = null, CompletedTests MyTest = null)
     {
-        if (MyTest.sample != null)
+        if (MyTest?.sample != null)
         {
             var needCheck = false;
 
@@ -345,7 +346,7 @@ public class TestSaver
                             Directory.CreateDirectory(savePathJSON);
 
                         var sampleName_csv_lis_ = "IPCResult_" + cartrigeId + MyTest.sample.Id + "_" + sampleName_dt;
-                        var sampleName_csv_lis = sampleName_csv_lis_ + LisSerializerCSV.self.Extension;
+                        var sampleName_csv_lis = sampleName_csv_lis_ + LisSerializerCSV.self?.Extension;
 
                         var sampleName_json_lis = sampleName_csv_lis_ + ".json";
 

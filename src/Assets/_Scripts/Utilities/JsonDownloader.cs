@@ -217,7 +217,7 @@ public class JsonDownloader : MonoBehaviour
     /// </summary>
     private IEnumerator StartDownloading()
     {
-        UnityWebRequest www = UnityWebRequest.Get(address);
+        using UnityWebRequest www = UnityWebRequest.Get(address);
         www.downloadHandler = new DownloadHandlerBuffer();
         yield return www.SendWebRequest();
 

@@ -35,10 +35,10 @@ public class TestPreparator
         {
             testClass_temp.treshhold = MainDataStorage.self.basicParamsData.treshhold;
 
-            el.CurTest.type1 = MainDataStorage.self.basicParamsData.type1;
-            el.CurTest.type2 = MainDataStorage.self.basicParamsData.type2;
-            el.CurTest.type3 = MainDataStorage.self.basicParamsData.type3;
-            el.CurTest.type4 = MainDataStorage.self.basicParamsData.type4;
+            testClass_temp.type1 = MainDataStorage.self.basicParamsData.type1;
+            testClass_temp.type2 = MainDataStorage.self.basicParamsData.type2;
+            testClass_temp.type3 = MainDataStorage.self.basicParamsData.type3;
+            testClass_temp.type4 = MainDataStorage.self.basicParamsData.type4;
 
             testClass_temp.ampTime = MainDataStorage.self.basicParamsData.ampTime;
         }
