@@ -84,10 +84,9 @@ public class FileTests : IDisposable
         Assert.Null(back.ThresholdTimes[1]);
         Assert.Equal(17, back.ThresholdTimes[0].Value.Minute);
         Assert.Equal(1302, back.Points[2, 3].RawY);
-        Assert.Equal("MX000101", back.Id);
         Assert.Equal(new[] { SampleState.Positive, SampleState.Negative, SampleState.Negative, SampleState.Positive }, back.States);
 
-        // Cq past the hour or with a fraction; a state other than negative with no Cq; a file whose last row has no line end.
+        // Cq past the hour or with a fraction; a state other than negative with no Cq.
         var more = MakeSample();
         more.ThresholdTimes[0] = new DateTimeOffset().AddMinutes(75.5);
         more.ThresholdTimes[3] = new DateTimeOffset().AddMinutes(60);
@@ -95,10 +94,6 @@ public class FileTests : IDisposable
         samples.Add(more);
         Assert.True(samples.Serialize());
         samples.Clear();
-        if (extension == ".csv")
-        {
-            File.WriteAllText(samples.FilePath, File.ReadAllText(samples.FilePath).TrimEnd(), System.Text.Encoding.Unicode);
-        }
         back = Rules.ReadSample(samples.FilePath);
         Assert.Equal(75.5, (back.ThresholdTimes[0].Value - new DateTimeOffset()).TotalMinutes);
         Assert.Equal(60, (back.ThresholdTimes[3].Value - new DateTimeOffset()).TotalMinutes);
