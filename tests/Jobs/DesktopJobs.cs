@@ -226,20 +226,15 @@ public class DesktopJobs
             Assert.False(App.Active(app.Show(Options + "/usersButton"), "usersButton"));
 
             // Admin makes nurse an admin, the password field left empty: her password stays.
-            void LogIn(string user, string password)
-            {
-                app.Call(Core, "CoreDesktop.BackToLogin");
-                app.Set(Core + "/loginScreen/login", "UIInput.value", user);
-                app.Set(Core + "/loginScreen/password", "UIInput.value", password);
-                app.Call(Core, "UsersManagementDesktop.ClickedLogin");
-            }
-            LogIn("Admin", "");
+            app.Call(Core, "CoreDesktop.BackToLogin");
+            app.Login();
             app.Call(Core, "CoreDesktop.ShowOptions");
             app.Call(Core, "OptionsDesktop.ShowUsers");
             app.Call(Users + "/grid/1", "UserPlaskController.ClickedModify");
             app.Set(Users + "/isAdminToggle", "UIToggle.value", "true");
             app.Call(Core, "OptionsUsers.ClickedApply");
-            LogIn("nurse", "s3cret");
+            app.Call(Core, "CoreDesktop.BackToLogin");
+            app.Login("nurse", "s3cret");
             Assert.False(App.Active(app.Show(Core + "/loginScreen"), "loginScreen"));
             app.Call(Core, "CoreDesktop.ShowOptions");
             Assert.True(App.Active(app.Show(Options + "/usersButton"), "usersButton"));
