@@ -4,15 +4,14 @@ public class ThermoChecker : IChecker
 {
 	public void Check(SelectedDeviceDesktop sd, GadgetElement el)
 	{
-		if ((Object)sd.termoSign != (Object)null)
+		if (sd.termoSign != null)
 		{
 			if (CoreDesktop.Self.dictOfType.ContainsKey(el.uid))
 			{
 				if (CoreDesktop.Self.dictOfType[el.uid] == 1)
 				{
 					sd.termoSign.SetActive(true);
-					int num = Mathf.FloorToInt((float)el.deviceStatus.uTemp / 10f);
-					sd.termoLabel.text = num.ToString();
+					sd.termoLabel.text = Mathf.FloorToInt(el.deviceStatus.uTemp / 10f).ToString();
 					sd.batteryBorder.gameObject.SetActive(false);
 				}
 				else
