@@ -39,7 +39,7 @@ namespace TelvoMex
                     y[i] = (float)points[i, c].RawY;
                 }
 
-                filtering(y, out var meanI, out var meanQ, out var stateTime, out var state, 1.5f, 100, 9, 30);
+                filtering(y, out var meanI, out var meanQ, out var stateTime, out var state, 1.5f, 100, 9, SecondsPerPoint);
 
                 switch(state) { 
                     case 0:

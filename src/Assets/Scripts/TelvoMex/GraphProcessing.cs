@@ -9,17 +9,15 @@ namespace TelvoMex
     {
         public const int SecondsPerPoint = 30;
 
-        // p1: baseline length in minutes (the mean of the first p1*60/p4 raw points, at least one);
-        // p2: threshold, the rise above the baseline in raw counts;
-        // p3: moving-average window in points;
-        // p4: seconds per point.
+        // baselineMinutes: the baseline is the mean of the raw points in the first baselineMinutes (at least one);
+        // threshold: the rise above the baseline in raw counts; window: moving-average window in points.
         // meanI: the smoothed raw curve; meanQ: meanI minus the baseline (the evaluated curve);
-        // stateTime: seconds until meanQ first reaches p2 (0 if never); state: 0 negative, 1 positive, -1 invalid.
-        public static void filtering(float[] y, out float[] meanI, out float[] meanQ, out float stateTime, out int state, float p1, int p2, int p3, int p4)
+        // stateTime: seconds until meanQ first reaches threshold (0 if never); state: 0 negative, 1 positive, -1 invalid.
+        public static void filtering(float[] y, out float[] meanI, out float[] meanQ, out float stateTime, out int state, float baselineMinutes, int threshold, int window, int secondsPerPoint)
         {
-            int basePoints = Math.Max(1, (int)(p1 * 60 / Math.Max(1, p4)));
-            meanQ = Evaluate(y, basePoints, p3, p2, out meanI, out state, out double cross);
-            stateTime = cross < 0 ? 0f : (float)(cross * p4);
+            int basePoints = Math.Max(1, (int)(baselineMinutes * 60 / Math.Max(1, secondsPerPoint)));
+            meanQ = Evaluate(y, basePoints, window, threshold, out meanI, out state, out double cross);
+            stateTime = cross < 0 ? 0f : (float)(cross * secondsPerPoint);
         }
 
         // Returns the baseline-subtracted smoothed curve; cross is the interpolated point index where it
