@@ -24,10 +24,11 @@ public class DetailsDesktop : MonoBehaviour, IDetailsDesktop
     private CompletedTests test;
     private readonly bool[] visible = { true, true, true, true };
 
-    public void Init(CompletedTests myTest, bool second = true)
+    // showAllCurves: a newly opened screen shows every curve; an open one keeps the legends' choice.
+    public void Init(CompletedTests myTest, bool showAllCurves = true)
     {
         test = myTest;
-        if (second)
+        if (showAllCurves)
             for (int i = 0; i < visible.Length; i++)
                 visible[i] = true;
         sampleLabel.text = test.cartridgeID;
