@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 
-// The user's side of the player: the commands of DESIGN.md ("The start: host/"), run on the main thread.
+// The user's side of the player: the commands the README lists, run on the main thread.
 public class Commands
 {
     const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
