@@ -64,22 +64,22 @@ public class SceneRules : IClassFixture<LoggedIn>
         app.Call(App.Wizard + "/code", "WizardInputCodeController.Clicked");
         var slides = app.Show(App.Wizard);
         Assert.Equal(accepted, App.Active(slides, "name"));
-        Assert.Equal(!accepted, app.Show(Core + "/newProfileScreen/debugText").Contains("text=\"\"") == false);
+        Assert.Equal(accepted, app.Show(Core + "/newProfileScreen/debugText").Contains("text=\"\""));
         app.Call(Core, "NewtestDesktop.ClickedClose");
     }
 
     // OptionsDesktop.ClickedCloseSaveData keeps the saved values in range.
     [Theory]
-    [InlineData("ampTime", "10", "ampTime", 30)]
-    [InlineData("ampTime", "95", "ampTime", 90)]
-    [InlineData("ampTime", "45", "ampTime", 45)]
-    [InlineData("numClusters", "0", "numClusters", 12)]
-    [InlineData("numClusters", "20", "numClusters", 12)]
-    [InlineData("numClusters", "3", "numClusters", 3)]
-    [InlineData("treshhold", "0", "treshhold", 1)]
-    [InlineData("ng_multiplier", "-2", "ng_multiplier", 1)]
-    [InlineData("ng_multiplier", "", "ng_multiplier", 1)]          // left empty: the saved value stays
-    public void OptionsClamps(string input, string value, string saved, int expected)
+    [InlineData("ampTime", "10", 30)]
+    [InlineData("ampTime", "95", 90)]
+    [InlineData("ampTime", "45", 45)]
+    [InlineData("numClusters", "0", 12)]
+    [InlineData("numClusters", "20", 12)]
+    [InlineData("numClusters", "3", 3)]
+    [InlineData("treshhold", "0", 1)]
+    [InlineData("ng_multiplier", "-2", 1)]
+    [InlineData("ng_multiplier", "", 1)]          // left empty: the saved value stays
+    public void OptionsClamps(string input, string value, int expected)
     {
         app.Call(Core, "CoreDesktop.ShowOptions");
         foreach (var f in new[] { "treshhold", "ampTime", "ng_multiplier", "numClusters" })
@@ -87,7 +87,7 @@ public class SceneRules : IClassFixture<LoggedIn>
             app.Set(Options + "/" + f, "UIInput.value", f == input ? value : f == "treshhold" ? "120" : f == "ampTime" ? "40" : f == "numClusters" ? "12" : "1");
         }
         app.Call(Core, "OptionsDesktop.ClickedCloseSaveData");
-        Assert.Equal(expected, (int)scene.Saved("dv.dat")[saved]);
+        Assert.Equal(expected, (int)scene.Saved("dv.dat")[input]);
     }
 
     // NewUserController / OptionsUsers: what an added user needs, and who cannot be deleted.
