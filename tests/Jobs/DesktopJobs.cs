@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// One test a job of the desktop program (JOBS.md D1-D17), each in a fresh start with its own data folder.
+// One test a job of the desktop program, each in a fresh start with its own data folder.
 public class DesktopJobs
 {
     const string Core = "/CoreDesktop";
@@ -10,7 +10,7 @@ public class DesktopJobs
     const string Users = "/CoreDesktop/optionsScreen/usersTab";
 
     [Fact]
-    public void D1_DisclaimerLoginMainMenuAndBack()
+    public void DisclaimerLoginMainMenuAndBack()
     {
         using (var app = new App())
         {
@@ -31,7 +31,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D2_ClusterGridShowsDevicesAndFollowsChanges()
+    public void ClusterGridShowsDevicesAndFollowsChanges()
     {
         using (var app = new App())
         {
@@ -54,7 +54,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D3_SelectionSingleMultiAndCubes()
+    public void SelectionSingleMultiAndCubes()
     {
         using (var app = new App())
         {
@@ -79,7 +79,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D4_WizardSetsReadyThenStartAllStarts()
+    public void WizardSetsReadyThenStartAllStarts()
     {
         using (var app = new App(options: App.NoTutorial))
         {
@@ -110,7 +110,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D5_StopAllWithConfirmationSavesCancelledTest()
+    public void StopAllWithConfirmationSavesCancelledTest()
     {
         using (var app = new App(options: App.NoTutorial, env: "TELVOMEX_POINT_SECONDS=0.5"))
         {
@@ -131,7 +131,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D6_MeasuredCurveIsEvaluatedAndCharted()
+    public void MeasuredCurveIsEvaluatedAndCharted()
     {
         using (var app = new App(options: App.NoTutorial))
         {
@@ -158,7 +158,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D7_FinishedTestWritesCsvLimsAndJson()
+    public void FinishedTestWritesCsvLimsAndJson()
     {
         using (var app = new App(options: "{\"isTutorialEnabled\": false, \"exportToLis\": true}"))
         {
@@ -176,7 +176,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D8_OptionsLanguageAndClusterColumns()
+    public void OptionsLanguageAndClusterColumns()
     {
         using (var app = new App(options: App.NoTutorial))
         {
@@ -201,7 +201,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D9_UserWithPasswordLogsInOthersDoNot()
+    public void UserWithPasswordLogsInOthersDoNot()
     {
         using (var app = new App(options: App.NoTutorial))
         {
@@ -242,7 +242,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D10_ManualDistributionPlacesClusterInColumn()
+    public void ManualDistributionPlacesClusterInColumn()
     {
         using (var app = new App(options: App.NoTutorial))
         {
@@ -275,7 +275,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D12_NewerCodeTableIsDownloadedSavedAndUsed()
+    public void NewerCodeTableIsDownloadedSavedAndUsed()
     {
         using (var server = new CodeServer("{\"version\":\"99\",\"delivery\":\"1\",\"shortCodes\":[\"4242\"],\"longCodes\":[\"0500010304020409\"],\"temperatures\":[\"6700\"]}"))
         using (var app = new App(options: App.NoTutorial, env: "TELVOMEX_CODES_URL=" + server.Url))
@@ -289,7 +289,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D13_SavedSampleFileReadsBack()
+    public void SavedSampleFileReadsBack()
     {
         string csv;
         using (var app = new App(options: App.NoTutorial))
@@ -308,7 +308,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D14_ScreenImagesAndPdf()
+    public void ScreenImagesAndPdf()
     {
         using (var app = new App(options: App.NoTutorial))
         {
@@ -324,7 +324,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D15_TutorialVideoAndBranding()
+    public void TutorialVideoAndBranding()
     {
         using (var app = new App())
         {
@@ -361,7 +361,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D16_SmallPanels()
+    public void SmallPanels()
     {
         using (var app = new App(env: "TELVOMEX_GPS=48.85,2.35"))
         {
@@ -380,7 +380,7 @@ public class DesktopJobs
     }
 
     [Fact]
-    public void D17_CorporateFormValidatesAndLogsIn()
+    public void CorporateFormValidatesAndLogsIn()
     {
         using (var app = new App(options: "{\"isCorporate\": true}"))
         {

@@ -5,7 +5,7 @@ using Xunit;
 using Newtonsoft.Json.Linq;
 using ZXing;
 
-// One test a job of the phone program (JOBS.md M1-M5): host --mobile, BLE plug-in stand-in -> device stand-in.
+// One test a job of the phone program, the details of an archived test included: host --mobile, BLE plug-in stand-in -> device stand-in.
 public class MobileJobs
 {
     const string Core = "/CoreDesktop";
@@ -23,7 +23,7 @@ public class MobileJobs
 
     // The cluster is switched on after the scan started.
     [Fact]
-    public void M1_ConnectsScansAndPollsStatus()
+    public void ConnectsScansAndPollsStatus()
     {
         using (var app = new App("", true))
         {
@@ -88,7 +88,7 @@ public class MobileJobs
     }
 
     [Fact]
-    public void M2_M3_QrCodeStartsTestThroughQueueAndResultIsArchived()
+    public void QrCodeStartsTestThroughQueueAndResultIsArchived()
     {
         using (var app = QrPhone())
         {
@@ -100,7 +100,7 @@ public class MobileJobs
     }
 
     [Fact]
-    public void D11_ArchivedTestDetailsAndPdf()
+    public void ArchivedTestDetailsAndPdf()
     {
         using (var app = QrPhone())
         {
@@ -124,7 +124,7 @@ public class MobileJobs
 
     // The phone lists more than the first device only in debug mode (a long press in the options), after a reconnection.
     [Fact]
-    public void M4_ScrollBetweenDevicesAndDeselect()
+    public void ScrollBetweenDevicesAndDeselect()
     {
         using (var app = Phone())
         {
@@ -152,7 +152,7 @@ public class MobileJobs
     }
 
     [Fact]
-    public void M5_BleTestPanel()
+    public void BleTestPanel()
     {
         using (var app = new App(One + "cluster TMXN\ndevice 0 00A1B2C3D4E50009 MX000109 132 215 87 ready\n", true))
         {

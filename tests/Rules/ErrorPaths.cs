@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Branches of the desktop jobs the job tests do not take: a device error (D7), autoload off (D12), a start over a former run's files.
+// Branches of the desktop jobs the job tests do not take: a device error, code table autoload off, a start over a former run's files.
 public class ErrorPaths
 {
     [Fact]

@@ -3,7 +3,7 @@ using System.Reflection;
 using TelvoMex;
 using Xunit;
 
-// The packet protocol of TelvoMexMobile against the device stand-in (T1-T3 and the error replies).
+// The packet protocol of TelvoMexMobile against the device stand-in (each transport, the remaining calls, the error replies).
 public class ProtocolTests
 {
     [Theory]
@@ -59,7 +59,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void T1_LibusbReachesTheSameDevices()
+    public void LibusbReachesTheSameDevices()
     {
         var lp = Device.Open(new TransacterLibusb());
         Assert.Equal(2, lp.GetClusters(out var serials));
@@ -82,7 +82,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void T2_JavaPluginReachesTheSameDevices()
+    public void JavaPluginReachesTheSameDevices()
     {
         var lp = Device.Open(new TransacterJava());
         Assert.Equal(0, lp.GetClusters(out var serials));
@@ -94,7 +94,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void T3_RemainingCallsReadBackWhatTheyWrite()
+    public void RemainingCallsReadBackWhatTheyWrite()
     {
         var lp = Device.Open();
         var adr = Device.At("UNIT1", 1);
