@@ -383,7 +383,7 @@ public class CoreDesktop : MonoBehaviour
         yield return new WaitForSeconds(1);
         while (true)
         {
-            fy();
+            UpdateDeviceBT();
             if (isConnected)
             {
                 missedStatusCounter++;
@@ -1531,13 +1531,13 @@ public class CoreDesktop : MonoBehaviour
     private float currentUpdateTime = 3.0f;
     private int selectedTemperature = 6700;
     
-    void fx()
+    void NullifyString()
     {
         serials = new string[1];
         serials[0]="";
     }
 
-    void fy()
+    void UpdateDeviceBT()
     {
         Debug.Log(ErrorLogger.GetTimestamp() + " :::::::::: ping");
         if (queueList.Count > 0 && isConnected)
@@ -1546,13 +1546,13 @@ public class CoreDesktop : MonoBehaviour
             return;
         }
 
-        fx();
+        NullifyString();
 
         lpad.GetClusters(out serials);
 
         if (serials.Length == 0)
         {
-            fx();
+            NullifyString();
         }
 
         Time.timeSinceLevelLoad.ToString();
