@@ -4,7 +4,7 @@ using UnityEngine;
 public class DebugModeEnabler : MonoBehaviour
 {
     [SerializeField] private UIInput passwordField;
-    private WaitForEndOfFrame wfs = new WaitForEndOfFrame();
+    private WaitForEndOfFrame waitForEndOfFrame = new WaitForEndOfFrame();
     private bool canClick = true;
 
     private void OnEnable()
@@ -46,7 +46,7 @@ public class DebugModeEnabler : MonoBehaviour
                 yield return new WaitForSeconds(0.1f);
                 canClick = true;
             }
-            yield return wfs;
+            yield return waitForEndOfFrame;
         }
     }
 
