@@ -36,11 +36,11 @@ public class DesktopUpdater : UnityEngine.MonoBehaviour, IDesktopUpdater {
     IEnumerator GlobalCoroutine() {
         float startTime = UnityEngine.Time.realtimeSinceStartup;
         UnityEngine.Debug.Log("start working IEnumerator GlobalCoroutine()");
-        fz();
+        NullifyString();
         // Получаем подключенные кластеры
         cd.LpMultiThread.GetClusters(out cd.serials);
         if (cd.serials.Length == 0)
-            fz();
+            NullifyString();
         bool needToEnum = false;
         if (cd.serials[0] != "")
         {
@@ -232,7 +232,7 @@ public class DesktopUpdater : UnityEngine.MonoBehaviour, IDesktopUpdater {
         }
     }
 
-    void fz()
+    void NullifyString()
     {
         cd.serials = new string[1];
         cd.serials[0] = "";
