@@ -27,13 +27,13 @@ public class BtTestControl : MonoBehaviour
             if (name.Contains("Telvomex"))
             {
                 bool found = false;
-                foreach (DeviceObject foo in FoundDeviceListScript.DeviceAddressList)
+                foreach (DeviceObject device in FoundDeviceListScript.DeviceAddressList)
                 {
-                    if (foo.Name == name)
+                    if (device.Name == name)
                     {
                         found = true;
-                        foo.Name = name;
-                        foo.Address = address;
+                        device.Name = name;
+                        device.Address = address;
                         break;
                     }
                 }
@@ -75,13 +75,13 @@ public class BtTestControl : MonoBehaviour
 
     public void ClickedSubscribe()
     {
-        DeviceObject foo = FoundDeviceListScript.selectedDevice;
-        if (foo == null)
+        DeviceObject device = FoundDeviceListScript.selectedDevice;
+        if (device == null)
         {
             Debug.Log("::: ERROR! CANT SUB! THE DEVICE IS NULL");
             return;
         }
-        BluetoothLEHardwareInterface.SubscribeCharacteristic(foo.Address, "9ad00001-ff26-11eb-9a03-0242ac130003", "9ad00003-ff26-11eb-9a03-0242ac130003", (characteristic) => {
+        BluetoothLEHardwareInterface.SubscribeCharacteristic(device.Address, "9ad00001-ff26-11eb-9a03-0242ac130003", "9ad00003-ff26-11eb-9a03-0242ac130003", (characteristic) => {
             Debug.Log("::Subscribed char");
         }, (characteristic, bytes) => {
             Debug.Log("Received callback from char!  bytes.length = " + bytes.Length);
@@ -106,8 +106,8 @@ public class BtTestControl : MonoBehaviour
     }
     public void ClickedGetStatus()
     {
-        DeviceObject foo = FoundDeviceListScript.selectedDevice;
-        if (foo == null)
+        DeviceObject device = FoundDeviceListScript.selectedDevice;
+        if (device == null)
         {
             Debug.Log("::: ERROR! CANT GET STATUS! THE DEVICE IS NULL");
             return;
@@ -122,8 +122,8 @@ public class BtTestControl : MonoBehaviour
         dataBytes[5] = 1;       //byte 5   total cnt pack
         dataBytes[6] = 0;       //byte 6   
         dataBytes[7] = 3;       //byte 7   data flags bitwised!
-        BluetoothLEHardwareInterface.WriteCharacteristic(foo.Address, "9ad00001-ff26-11eb-9a03-0242ac130003", "9ad00002-ff26-11eb-9a03-0242ac130003", dataBytes, 20, true, (characteristic2) => {
-            Debug.Log("device " + foo.Address + " data sent!");
+        BluetoothLEHardwareInterface.WriteCharacteristic(device.Address, "9ad00001-ff26-11eb-9a03-0242ac130003", "9ad00002-ff26-11eb-9a03-0242ac130003", dataBytes, 20, true, (characteristic2) => {
+            Debug.Log("device " + device.Address + " data sent!");
         });
     }
 

@@ -286,12 +286,12 @@ public class ClusterDesktop : MonoBehaviour
         }
         GetComponent<MultiChartsDesktop>().tcontrol.SetTime(maxPoints);
 
-        var foo = GetComponent<SelectedDeviceDesktop>();
+        var selectedDevice = GetComponent<SelectedDeviceDesktop>();
         foreach (var item in selectedGadgets)
         {
             float maxS = 0;
             if (item != null)
-                maxS = foo.Mcharts.Show(item);
+                maxS = selectedDevice.Mcharts.Show(item);
             if (maxS > maxY)
             {
                 maxY = maxS;
@@ -448,22 +448,22 @@ public class ClusterDesktop : MonoBehaviour
 				{
 					if (CoreDesktop.Self.isSingleMobile)
 					{
-						var bar = clusters [0];
-						bar.myParentSerial = master_serial;
-						bar.gadgets [0].SetElement (uid, master_serial, addr, 0, 0);
-						bar.gadgets [0].UpdateElement (deviceStatus);
-						currentGadgets.Add (uid, bar.gadgets [0]);
+						var column = clusters [0];
+						column.myParentSerial = master_serial;
+						column.gadgets [0].SetElement (uid, master_serial, addr, 0, 0);
+						column.gadgets [0].UpdateElement (deviceStatus);
+						currentGadgets.Add (uid, column.gadgets [0]);
 					} else
 					{
 						bool found = false;
-						var bar = clusters [0];
-						for (int i = 0; i < bar.gadgets.Length; i++)
+						var column = clusters [0];
+						for (int i = 0; i < column.gadgets.Length; i++)
 						{
-							if (bar.gadgets [i].isOnline == false && bar.gadgets [i].uid == "")
+							if (column.gadgets [i].isOnline == false && column.gadgets [i].uid == "")
 							{
-								bar.gadgets [i].SetElement (uid, master_serial, addr, i, 0);
-								bar.gadgets [i].UpdateElement (deviceStatus);
-								currentGadgets.Add (uid, bar.gadgets [i]);
+								column.gadgets [i].SetElement (uid, master_serial, addr, i, 0);
+								column.gadgets [i].UpdateElement (deviceStatus);
+								currentGadgets.Add (uid, column.gadgets [i]);
 								found = true;
 								break;
 							}
@@ -481,18 +481,18 @@ public class ClusterDesktop : MonoBehaviour
 					{
 						for (int i = 0; i < clusters.Length; i++)
 						{
-							var bar = clusters [i];
-							if (bar.myParentSerial == master_serial)
+							var column = clusters [i];
+							if (column.myParentSerial == master_serial)
 							{
 								foundParent = true;
 								bool found = false;
-								for (int j = 0; j < bar.gadgets.Length; j++)
+								for (int j = 0; j < column.gadgets.Length; j++)
 								{
-									if (bar.gadgets [j].isOnline == false && bar.gadgets [j].uid == "")
+									if (column.gadgets [j].isOnline == false && column.gadgets [j].uid == "")
 									{
-										bar.gadgets [j].SetElement (uid, master_serial, addr, j, i);
-										bar.gadgets [j].UpdateElement (deviceStatus);
-										currentGadgets.Add (uid, bar.gadgets [j]);
+										column.gadgets [j].SetElement (uid, master_serial, addr, j, i);
+										column.gadgets [j].UpdateElement (deviceStatus);
+										currentGadgets.Add (uid, column.gadgets [j]);
 										found = true;
 										break;
 									}
@@ -517,15 +517,15 @@ public class ClusterDesktop : MonoBehaviour
 						bool foundFree = false;
 						for (int i = 0; i < clusters.Length; i++)
 						{
-							var bar = clusters [i];
-							if (bar.myParentSerial == "")
+							var column = clusters [i];
+							if (column.myParentSerial == "")
 							{
 								foundFree = true;
-								bar.myParentSerial = master_serial;
+								column.myParentSerial = master_serial;
 
-								bar.gadgets [0].SetElement (uid, master_serial, addr, 0, i);
-								bar.gadgets [0].UpdateElement (deviceStatus);
-								currentGadgets.Add (uid, bar.gadgets [0]);
+								column.gadgets [0].SetElement (uid, master_serial, addr, 0, i);
+								column.gadgets [0].UpdateElement (deviceStatus);
+								currentGadgets.Add (uid, column.gadgets [0]);
 								break;
 							}
 						}
